@@ -45,7 +45,31 @@ public sealed class CLinkConnectionRpcTransport :
 
     public int MaxFrameBytes { get; }
 
-    public void Send(ReadOnlySpan<byte> frame, TimeSpan timeout)
+    public unsafe void Send(ReadOnlySpan<byte> frame, TimeSpan timeout) => Send(frame, null, timeout);
+
+    unsafe void ICLinkRpcScopedSendTransport.Send(
+        CLinkRpcFrameKind kind,
+        ulong correlationId,
+        uint operationId,
+        ReadOnlySpan<byte> payload,
+        TimeSpan timeout)
+    {
+        // WriteScopedFrame builds the header and copies the payload straight into the send buffer.
+        fixed (byte* payloadPointer = payload)
+        {
+            var state = new ScopedSendState
+            {
+                Kind = kind,
+                CorrelationId = correlationId,
+                OperationId = operationId,
+                Payload = payloadPointer,
+                PayloadLength = payload.Length,
+            };
+            Send(ReadOnlySpan<byte>.Empty, &state, timeout);
+        }
+    }
+
+    private unsafe void Send(ReadOnlySpan<byte> frame, ScopedSendState* scopedState, TimeSpan timeout)
     {
         var started = Stopwatch.GetTimestamp();
         var spinner = new SpinWait();
@@ -59,7 +83,12 @@ public sealed class CLinkConnectionRpcTransport :
             {
                 try
                 {
-                    status = connectionLease.TrySend(frame);
+                    status = scopedState is null
+                        ? connectionLease.TrySend(frame)
+                        : connectionLease.TrySendScoped(
+                            (ulong)(RpcFrameHeader.Size + scopedState->PayloadLength),
+                            &WriteScopedFrame,
+                            (nint)scopedState);
                     if (status == CLinkStatus.Ok)
                     {
                         return;
