@@ -1,14 +1,13 @@
 // Stand-in for the CLink transport library, which can't be had here: see README.md in this folder.
+using System.Buffers;
 using System.Buffers.Binary;
 using System.Net.Sockets;
 
 namespace LorraLia.CLink;
 
-/// <summary>
-/// One end of a connected socket. A background thread reads whole messages into a queue, so
-/// receiving never blocks. The connection and each lease hold one reference; the socket closes
-/// when the last of them is disposed.
-/// </summary>
+// One end of a connected socket. A background thread reads whole messages into a queue, so
+// receiving never blocks. The connection and each lease hold one reference; the socket closes
+// when the last of them is disposed.
 public sealed class CLinkConnection : IDisposable
 {
     private readonly Socket socket;
@@ -29,10 +28,8 @@ public sealed class CLinkConnection : IDisposable
 
     public CLinkChannelInfo ChannelInfo { get; }
 
-    /// <summary>
-    /// Adds a reference that keeps the connection usable until the lease is disposed, even after
-    /// the connection itself is. Throws once the connection is disposed.
-    /// </summary>
+    // Adds a reference that keeps the connection usable until the lease is disposed, even after
+    // the connection itself is. Throws once the connection is disposed.
     public CLinkConnectionLease DangerousAddRefLease()
     {
         while (true)
@@ -146,6 +143,77 @@ public sealed class CLinkConnection : IDisposable
             {
                 peerClosed = true;
             }
+        }
+    }
+}
+
+// A reference on a connection from DangerousAddRefLease; sends and receives go through it.
+public sealed class CLinkConnectionLease : IDisposable
+{
+    private readonly CLinkConnection connection;
+    private int disposed;
+
+    internal CLinkConnectionLease(CLinkConnection connection)
+    {
+        this.connection = connection;
+    }
+
+    private bool IsDisposed => Volatile.Read(ref disposed) != 0;
+
+    // Sends one message; thread-safe. FrameTooLarge above a non-zero MaxPacketSize,
+    // ChannelClosed when the peer or this end is gone.
+    public CLinkStatus TrySend(ReadOnlySpan<byte> payload) =>
+        IsDisposed ? CLinkStatus.ChannelClosed : connection.Send(payload);
+
+    // Lets the writer fill a pinned buffer of payloadCapacity bytes and, when it returns Ok,
+    // sends the buffer as one message; otherwise returns the writer's status.
+    public unsafe CLinkStatus TrySendScoped(
+        ulong payloadCapacity,
+        delegate* unmanaged[Cdecl]<nint, ulong, nint, CLinkStatus> writer,
+        nint user)
+    {
+        if (writer == null || payloadCapacity > int.MaxValue)
+        {
+            return CLinkStatus.InvalidArg;
+        }
+
+        if (IsDisposed)
+        {
+            return CLinkStatus.ChannelClosed;
+        }
+
+        var buffer = ArrayPool<byte>.Shared.Rent((int)payloadCapacity);
+        try
+        {
+            CLinkStatus status;
+            fixed (byte* payload = buffer)
+            {
+                status = writer((nint)payload, payloadCapacity, user);
+            }
+
+            return status == CLinkStatus.Ok ? connection.Send(buffer.AsSpan(0, (int)payloadCapacity)) : status;
+        }
+        finally
+        {
+            ArrayPool<byte>.Shared.Return(buffer);
+        }
+    }
+
+    // Never blocks: hands one waiting message to the reader and returns the reader's status, with
+    // a per-connection message id counting from 1. Timeout when nothing is waiting; ChannelClosed
+    // once the peer closed and everything was read, or this end is closed.
+    public CLinkStatus TryReceiveScoped(ICLinkScopedMessageReader reader, out ulong messageId)
+    {
+        ArgumentNullException.ThrowIfNull(reader);
+        messageId = 0;
+        return IsDisposed ? CLinkStatus.ChannelClosed : connection.Receive(reader, out messageId);
+    }
+
+    public void Dispose()
+    {
+        if (Interlocked.Exchange(ref disposed, 1) == 0)
+        {
+            connection.Release();
         }
     }
 }

@@ -3,15 +3,11 @@ using System.Net.Sockets;
 
 namespace LorraLia.CLink;
 
-/// <summary>
-/// Listens on the socket file of an address. Each accepted socket's hello asks for a connection
-/// (handed out by AcceptWait), an admission (granted by AcceptSessionWait) or a plain session
-/// (granted at once).
-/// </summary>
+// Listens on the socket file of an address. Each accepted socket's hello asks for a connection
+// (handed out by AcceptWait), an admission (granted by AcceptSessionWait) or a plain session
+// (granted at once).
 public sealed class CLinkListener : IDisposable
 {
-    private static readonly TimeSpan HelloTimeout = TimeSpan.FromSeconds(5);
-
     private readonly Socket socket;
     private readonly string socketPath;
     private readonly ulong maxPacketSize;
@@ -30,12 +26,10 @@ public sealed class CLinkListener : IDisposable
         }
 
         maxPacketSize = CLinkWire.GetMaxPacketSize(address);
-        using (var probe = CLinkWire.TryConnect(socketPath))
+        if (CLinkWire.TryConnect(socketPath) is { } probe)
         {
-            if (probe is not null)
-            {
-                throw new IOException($"CLink address '{address}' already has a listener.");
-            }
+            probe.Dispose();
+            throw new IOException($"CLink address '{address}' already has a listener.");
         }
 
         // A socket file nobody answers on was left by a listener that did not shut down.
@@ -55,9 +49,7 @@ public sealed class CLinkListener : IDisposable
         _ = AcceptLoopAsync();
     }
 
-    /// <summary>
-    /// Ok with the next connection; Timeout when none came in time; Cancelled once disposed.
-    /// </summary>
+    // Ok with the next connection; Timeout when none came in time; Cancelled once disposed.
     public CLinkStatus AcceptWait(TimeSpan timeout, out CLinkConnection? connection, out CLinkAcceptResult acceptResult)
     {
         connection = null;
@@ -77,16 +69,14 @@ public sealed class CLinkListener : IDisposable
         return CLinkStatus.Ok;
     }
 
-    /// <summary>
-    /// Admits the next client waiting in TryOpenSessionWait; statuses as for AcceptWait.
-    /// </summary>
+    // Admits the next client waiting in TryOpenSessionWait; statuses as for AcceptWait.
     public CLinkStatus AcceptSessionWait(TimeSpan timeout, out CLinkSession? session, out ulong sessionId)
     {
-        session = null;
-        sessionId = 0;
         var started = Environment.TickCount64;
         while (true)
         {
+            session = null;
+            sessionId = 0;
             Socket admission;
             lock (gate)
             {
@@ -99,21 +89,18 @@ public sealed class CLinkListener : IDisposable
                 admission = admissions.Dequeue();
             }
 
-            var id = (ulong)Interlocked.Increment(ref lastSessionId);
             try
             {
-                CLinkWire.WriteReply(admission, CLinkStatus.Ok, maxPacketSize, id);
+                sessionId = (ulong)Interlocked.Increment(ref lastSessionId);
+                CLinkWire.WriteReply(admission, CLinkStatus.Ok, maxPacketSize, sessionId);
+                session = new CLinkSession(null, admission);
+                return CLinkStatus.Ok;
             }
             catch (SocketException)
             {
                 // That client stopped waiting; take the next one.
                 admission.Dispose();
-                continue;
             }
-
-            sessionId = id;
-            session = new CLinkSession(null, admission);
-            return CLinkStatus.Ok;
         }
     }
 
@@ -146,7 +133,7 @@ public sealed class CLinkListener : IDisposable
         pending.ForEach(item => item.Dispose());
     }
 
-    // Called with gate held; Monitor.Wait releases it while waiting.
+    // Called with gate held; Monitor.Wait lets it go while waiting, and Dispose pulses it.
     private CLinkStatus WaitForItem<T>(Queue<T> queue, long started, TimeSpan timeout)
     {
         while (!disposed && queue.Count == 0)
@@ -184,9 +171,9 @@ public sealed class CLinkListener : IDisposable
     {
         try
         {
-            switch (CLinkWire.ReadHello(accepted, HelloTimeout))
+            switch (CLinkWire.ReadHello(accepted, TimeSpan.FromSeconds(5)))
             {
-                case CLinkWire.HelloDirect or CLinkWire.HelloSessionConnection:
+                case CLinkWire.HelloConnection:
                     CLinkWire.WriteReply(accepted, CLinkStatus.Ok, maxPacketSize, 0);
                     var connection = new CLinkConnection(accepted, maxPacketSize);
                     if (!Enqueue(connections, connection))
@@ -214,14 +201,13 @@ public sealed class CLinkListener : IDisposable
     {
         lock (gate)
         {
-            if (disposed)
+            if (!disposed)
             {
-                return false;
+                queue.Enqueue(item);
+                Monitor.PulseAll(gate);
             }
 
-            queue.Enqueue(item);
-            Monitor.PulseAll(gate);
-            return true;
+            return !disposed;
         }
     }
 }

@@ -3,45 +3,34 @@ using System.Net.Sockets;
 
 namespace LorraLia.CLink;
 
-/// <summary>
-/// A session granted by a listener. On the client it opens the session's connections; the
-/// listener's side (from AcceptSessionWait) only holds the admission until disposed.
-/// </summary>
+// A session granted by a listener. The client's side opens the session's connections; the
+// listener's side (from AcceptSessionWait) only holds the admission until disposed.
 public sealed class CLinkSession : IDisposable
 {
-    private readonly string? socketPath;
+    private readonly string? address;
     private readonly Socket? admission;
     private int disposed;
 
-    internal CLinkSession(string? socketPath, Socket? admission)
+    internal CLinkSession(string? address, Socket? admission)
     {
-        this.socketPath = socketPath;
+        this.address = address;
         this.admission = admission;
     }
 
-    /// <summary>
-    /// Opens a connection that the listener's AcceptWait hands out; NoChannel while no listener
-    /// is there, Unsupported on the listener's side.
-    /// </summary>
+    // Opens a connection that the listener's AcceptWait hands out; NoChannel while no listener is
+    // there, Unsupported on the listener's side.
     public CLinkStatus TryOpenConnection(CLinkConnectionOptions options, out CLinkConnection? connection, out CLinkChannelInfo channel)
     {
         ArgumentNullException.ThrowIfNull(options);
         connection = null;
         channel = default;
-        if (Volatile.Read(ref disposed) != 0 || socketPath is null)
+        if (address is null || Volatile.Read(ref disposed) != 0)
         {
-            return socketPath is null ? CLinkStatus.Unsupported : CLinkStatus.Cancelled;
+            return address is null ? CLinkStatus.Unsupported : CLinkStatus.Cancelled;
         }
 
         var timeout = options.TimeoutMs == 0 ? CLinkWire.DefaultReplyTimeout : TimeSpan.FromMilliseconds(options.TimeoutMs);
-        var status = CLinkWire.Open(
-            socketPath,
-            CLinkWire.HelloSessionConnection,
-            timeout,
-            CLinkStatus.NoChannel,
-            out var socket,
-            out var maxPacketSize,
-            out _);
+        var status = CLinkWire.Open(address, CLinkWire.HelloConnection, timeout, out var socket, out var maxPacketSize, out _);
         if (status == CLinkStatus.Ok)
         {
             connection = new CLinkConnection(socket!, maxPacketSize);

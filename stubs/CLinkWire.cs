@@ -39,27 +39,21 @@ internal static class CLinkWire
     // The first maxPacketSize query value (name case-insensitive); 0 when there is none.
     public static ulong GetMaxPacketSize(string address)
     {
-        var start = address.IndexOf('?');
-        var query = start < 0 ? string.Empty : address[(start + 1)..].Split('#')[0];
-        foreach (var pair in query.Split('&', StringSplitOptions.RemoveEmptyEntries))
+        var query = address.Contains('?') ? address[(address.IndexOf('?') + 1)..].Split('#')[0] : string.Empty;
+        var pair = query.Split('&')
+            .Select(item => item.Split('=', 2))
+            .FirstOrDefault(parts => parts[0].Equals("maxPacketSize", StringComparison.OrdinalIgnoreCase));
+        if (pair is null)
         {
-            var parts = pair.Split('=', 2);
-            if (!parts[0].Equals("maxPacketSize", StringComparison.OrdinalIgnoreCase))
-            {
-                continue;
-            }
-
-            if (parts.Length < 2
-                || !ulong.TryParse(parts[1], NumberStyles.None, CultureInfo.InvariantCulture, out var value)
-                || value == 0)
-            {
-                throw new IOException($"CLink address '{address}' has an invalid maxPacketSize.");
-            }
-
-            return value;
+            return 0;
         }
 
-        return 0;
+        if (pair.Length < 2 || !ulong.TryParse(pair[1], NumberStyles.None, CultureInfo.InvariantCulture, out var value) || value == 0)
+        {
+            throw new IOException($"CLink address '{address}' has an invalid maxPacketSize.");
+        }
+
+        return value;
     }
 
     public static Socket CreateSocket() => new(AddressFamily.Unix, SocketType.Stream, ProtocolType.Unspecified);
@@ -79,28 +73,31 @@ internal static class CLinkWire
         }
     }
 
-    // Client side: connects, sends the hello and waits for the reply. No listener, or one that
-    // closes before answering, gives `missing`; no reply in time gives Timeout. On Ok the caller
-    // owns the socket.
+    // Client side: connects to the address's socket, sends the hello and waits for the reply.
+    // No listener, or one that closes before answering, gives the retryable NoChannel (connection)
+    // or LeaseMissing (session); no reply in time gives Timeout. On Ok the caller owns the socket.
     public static CLinkStatus Open(
-        string path,
+        string address,
         byte kind,
         TimeSpan timeout,
-        CLinkStatus missing,
         out Socket? socket,
         out ulong maxPacketSize,
         out ulong sessionId)
     {
+        (socket, maxPacketSize, sessionId) = (null, 0, 0);
+        if (!TryGetSocketPath(address, out var path))
+        {
+            return CLinkStatus.InvalidArg;
+        }
+
+        var status = kind == HelloConnection ? CLinkStatus.NoChannel : CLinkStatus.LeaseMissing;
         socket = TryConnect(path);
-        maxPacketSize = 0;
-        sessionId = 0;
-        var status = missing;
         try
         {
             Span<byte> reply = stackalloc byte[4 + ReplySize];
             if (socket is null)
             {
-                return missing;
+                return status;
             }
 
             WriteMessage(socket, [kind]);
@@ -149,11 +146,8 @@ internal static class CLinkWire
     {
         Span<byte> header = stackalloc byte[4];
         BinaryPrimitives.WriteInt32LittleEndian(header, payload.Length);
-        socket.Send(header);
-        while (!payload.IsEmpty)
-        {
-            payload = payload[socket.Send(payload)..];
-        }
+        SendAll(socket, header);
+        SendAll(socket, payload);
     }
 
     // Fills the whole span; false when the peer closed first.
@@ -171,6 +165,14 @@ internal static class CLinkWire
         }
 
         return true;
+    }
+
+    private static void SendAll(Socket socket, ReadOnlySpan<byte> buffer)
+    {
+        while (!buffer.IsEmpty)
+        {
+            buffer = buffer[socket.Send(buffer)..];
+        }
     }
 
     private static bool WaitReadable(Socket socket, TimeSpan timeout)

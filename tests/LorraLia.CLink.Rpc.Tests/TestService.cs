@@ -53,7 +53,6 @@ internal sealed class TestService : CLinkProtoRpcServiceBase
                     if (text == "wait")
                     {
                         stream.Write("first"u8, token);
-                        ((TestService)service).HandlerCanceled.Wait(TimeSpan.FromSeconds(1));
                         token.WaitHandle.WaitOne(TimeSpan.FromSeconds(10));
                         if (token.IsCancellationRequested)
                         {

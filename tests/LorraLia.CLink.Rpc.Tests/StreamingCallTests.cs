@@ -1,0 +1,107 @@
+using System.Text;
+using LorraLia.CLink.Rpc;
+
+namespace LorraLia.CLink.Rpc.Tests;
+
+public sealed class StreamingCallTests : IDisposable
+{
+    private readonly string address = $"pipe://clink-test-{Guid.NewGuid():N}?maxPacketSize=4096";
+    private readonly TestService service = new();
+    private readonly CLinkProtoRpcServer server;
+    private readonly CLinkProtoRpcClient client;
+
+    public StreamingCallTests()
+    {
+        server = CLinkProtoRpcServer.Start(address, TestService.Descriptor, service);
+        client = CLinkProtoRpcClient.Connect(address, TestService.Descriptor);
+    }
+
+    public void Dispose()
+    {
+        client.Dispose();
+        server.Dispose();
+    }
+
+    private static List<string> ReadAll(CLinkRpcResponseStream stream)
+    {
+        var items = new List<string>();
+        while (stream.MoveNext())
+        {
+            items.Add(Encoding.ASCII.GetString(stream.Current));
+        }
+
+        return items;
+    }
+
+    [Fact]
+    public void ServerStreamYieldsItemsBeyondTheWindowInOrderAndAnItemLargerThanAFrame()
+    {
+        using (var call = client.StartServerStreamingCall(client.Service.Methods[4], "100"u8))
+        {
+            Assert.Equal(Enumerable.Range(0, 100).Select(index => index.ToString()), ReadAll(call.ResponseStream));
+        }
+
+        using var big = client.StartServerStreamingCall(client.Service.Methods[4], "big:50000"u8);
+        Assert.True(big.ResponseStream.MoveNext());
+        Assert.Equal(TestService.Fill(50_000), big.ResponseStream.Current.ToArray());
+        Assert.False(big.ResponseStream.MoveNext());
+    }
+
+    [Fact]
+    public void ClientStreamHandlerReadsEveryItemAndAnswers()
+    {
+        using var call = client.StartClientStreamingCall(client.Service.Methods[5]);
+        for (var index = 0; index < 100; index++)
+        {
+            call.RequestStream.Write(Encoding.ASCII.GetBytes(index.ToString()));
+        }
+
+        call.RequestStream.Complete();
+        Assert.Equal(string.Join(",", Enumerable.Range(0, 100)), Encoding.ASCII.GetString(call.Response));
+    }
+
+    [Fact]
+    public void DuplexHandlerEchoesWhileTheClientWritesAndReads()
+    {
+        using var call = client.StartDuplexStreamingCall(client.Service.Methods[6]);
+        var writer = Task.Run(() =>
+        {
+            for (var index = 0; index < 100; index++)
+            {
+                call.RequestStream.Write(Encoding.ASCII.GetBytes(index.ToString()));
+            }
+
+            call.RequestStream.Complete();
+        });
+        Assert.Equal(Enumerable.Range(0, 100).Select(index => index.ToString()), ReadAll(call.ResponseStream));
+        writer.Wait();
+    }
+
+    [Fact]
+    public void FailedDisposedAndTimedOutStreamsEndAndTheSessionStaysUsable()
+    {
+        using (var failing = client.StartServerStreamingCall(client.Service.Methods[4], "fail"u8))
+        {
+            var thrown = Assert.Throws<CLinkRpcException>(() => failing.ResponseStream.MoveNext());
+            Assert.Equal(CLinkRpcStatusCodes.StatusInternalError, thrown.StatusCode);
+            Assert.Contains("stream handler failed", thrown.Message);
+        }
+
+        using (var waiting = client.StartServerStreamingCall(client.Service.Methods[4], "wait"u8))
+        {
+            Assert.True(waiting.ResponseStream.MoveNext());
+        }
+
+        Assert.True(service.HandlerCanceled.Wait(TimeSpan.FromSeconds(5)), "the handler's token did not fire");
+
+        using (var slow = client.StartServerStreamingCall(client.Service.Methods[4], "wait"u8, TimeSpan.FromMilliseconds(300)))
+        {
+            Assert.True(slow.ResponseStream.MoveNext());
+            var timedOut = Assert.Throws<CLinkRpcException>(() => slow.ResponseStream.MoveNext());
+            Assert.Equal(CLinkRpcStatusCodes.StatusTimeout, timedOut.StatusCode);
+        }
+
+        using var next = client.StartServerStreamingCall(client.Service.Methods[4], "3"u8);
+        Assert.Equal(["0", "1", "2"], ReadAll(next.ResponseStream));
+    }
+}
