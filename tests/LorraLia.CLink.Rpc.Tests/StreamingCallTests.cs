@@ -101,6 +101,19 @@ public sealed class StreamingCallTests : IDisposable
             Assert.Equal(CLinkRpcStatusCodes.StatusTimeout, timedOut.StatusCode);
         }
 
+        using (var refused = client.StartClientStreamingCall(client.Service.Methods[5]))
+        {
+            refused.RequestStream.Write("fail"u8);
+            var thrown = Assert.Throws<CLinkRpcException>(() => refused.Response.Length);
+            Assert.Equal(CLinkRpcStatusCodes.StatusBadRequest, thrown.StatusCode);
+        }
+
+        using (var abandoned = client.StartDuplexStreamingCall(client.Service.Methods[6]))
+        {
+            abandoned.RequestStream.Write("one"u8);
+            Assert.True(abandoned.ResponseStream.MoveNext());
+        }
+
         using var next = client.StartServerStreamingCall(client.Service.Methods[4], "3"u8);
         Assert.Equal(["0", "1", "2"], ReadAll(next.ResponseStream));
     }

@@ -80,6 +80,10 @@ internal sealed class TestService : CLinkProtoRpcServiceBase
                     while (requests.MoveNext(token))
                     {
                         items.Add(Encoding.ASCII.GetString(requests.Current));
+                        if (items[^1] == "fail")
+                        {
+                            throw new CLinkRpcException(CLinkRpcStatusCodes.StatusBadRequest, "sum refused");
+                        }
                     }
 
                     return Encoding.ASCII.GetBytes(string.Join(",", items), response);
