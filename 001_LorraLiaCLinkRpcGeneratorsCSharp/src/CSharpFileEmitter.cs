@@ -484,6 +484,7 @@ internal sealed class CSharpFileEmitter
                 Line($"using var call = client.StartDuplexStreamingCall(Descriptor.Methods[{index}], cancellationToken: cancellationToken);");
                 Line("// Requests are written on another thread while responses are read here, so a server");
                 Line("// that waits for its responses to be read never blocks the requests, or the other way round.");
+                Line("var responsesEnded = false;");
                 Open("var writing = Task.Run(() =>");
                 Open("try");
                 Line("foreach (var request in requests)");
@@ -493,11 +494,15 @@ internal sealed class CSharpFileEmitter
                 Open("catch");
                 Line("// Cancels the call, so the server and the reading below stop waiting for requests.");
                 Line("call.RequestStream.Dispose();");
-                Line("throw;");
+                Line("if (!Volatile.Read(ref responsesEnded))");
+                Line("    throw;");
                 Close();
                 Close(");");
                 Line("while (call.ResponseStream.MoveNext(cancellationToken))");
                 Line($"    observer.OnNext({response}.Parse(call.ResponseStream.Current));");
+                Line("// The server has ended the call, so requests it has not read are dropped.");
+                Line("Volatile.Write(ref responsesEnded, true);");
+                Line("call.RequestStream.Dispose();");
                 Line("writing.GetAwaiter().GetResult();");
                 Close(");");
                 Close();

@@ -1184,6 +1184,11 @@ public sealed partial class CLinkRpcSession : IDisposable
         bool notifyPeer)
     {
         var correlationId = lifetime.CorrelationId;
+        if (release)
+        {
+            RecordStreamTombstone(correlationId, lifetime.OperationId, GetCancellationTombstoneKinds(correlationId, true, true));
+        }
+
         if (TryGetInboundStream(correlationId, out var inbound))
         {
             inbound!.Fail(exception);
@@ -1228,6 +1233,12 @@ public sealed partial class CLinkRpcSession : IDisposable
             return;
         }
 
+        // Cancelling the request side of a duplex call ends its response side too.
+        if (RemoveInboundStream(state.CorrelationId, out var inbound))
+        {
+            inbound!.Fail(exception);
+        }
+
         RemoveOutboundStream(state.CorrelationId, out _);
         state.Fail(exception);
         TrySendStreamCancel(state.CorrelationId, state.OperationId, exception);
@@ -1248,8 +1259,8 @@ public sealed partial class CLinkRpcSession : IDisposable
 
     private void CompleteOutboundStream(OutboundStreamState state)
     {
-        state.Complete();
         RemoveOutboundStream(state.CorrelationId, out _);
+        state.Complete();
     }
 
     private void FailAllOutboundStreams(CLinkRpcException reason)
@@ -1330,14 +1341,20 @@ public sealed partial class CLinkRpcSession : IDisposable
         out T? state)
         where T : class
     {
-        if (!TryGetStreamSlot(slots, correlationId, getCorrelationId, out state) ||
-            Interlocked.CompareExchange(ref slots[GetStreamSlotIndex(correlationId)], null, state) != state)
+        if (!TryGetStreamSlot(slots, correlationId, getCorrelationId, out state))
+        {
+            return false;
+        }
+
+        // The tombstone stands before the slot empties, so a frame racing with the removal is
+        // always either matched or ignored.
+        RecordStreamTombstone(correlationId, 0, lateFrames);
+        if (Interlocked.CompareExchange(ref slots[GetStreamSlotIndex(correlationId)], null, state) != state)
         {
             state = null;
             return false;
         }
 
-        RecordStreamTombstone(correlationId, 0, lateFrames);
         if (!HasStreamCorrelation(correlationId) &&
             Volatile.Read(ref clientStreamLifetimes[GetStreamSlotIndex(correlationId)]) is { } lifetime &&
             lifetime.CorrelationId == correlationId)

@@ -112,6 +112,9 @@ public sealed class StreamingCallTests : IDisposable
         {
             abandoned.RequestStream.Write("one"u8);
             Assert.True(abandoned.ResponseStream.MoveNext());
+            abandoned.RequestStream.Dispose();
+            var canceled = Assert.Throws<CLinkRpcException>(() => abandoned.ResponseStream.MoveNext());
+            Assert.Equal(CLinkRpcStatusCodes.StatusCanceled, canceled.StatusCode);
         }
 
         using var next = client.StartServerStreamingCall(client.Service.Methods[4], "3"u8);
