@@ -143,7 +143,7 @@ internal sealed class CLinkCSharpGenerator
         }
     }
 
-    private static string GetProtoFullName(string package, string name)
+    internal static string GetProtoFullName(string package, string name)
         => string.IsNullOrWhiteSpace(package) ? name : package + "." + name;
 
     private static string CreateOutputFileName(string protoFileName)

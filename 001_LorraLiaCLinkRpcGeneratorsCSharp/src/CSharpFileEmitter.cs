@@ -362,8 +362,7 @@ internal sealed class CSharpFileEmitter
         if (service.Method.Count == 0)
             return;
 
-        var fullName = string.IsNullOrWhiteSpace(file.Package) ? service.Name : file.Package + "." + service.Name;
-        var canonical = canonicalIr.Services[fullName];
+        var canonical = canonicalIr.Services[CLinkCSharpGenerator.GetProtoFullName(file.Package, service.Name)];
         var baseName = service.Name + "Base";
         var clientName = service.Name + "Client";
 

@@ -4,12 +4,13 @@ using System.Collections.Generic;
 using System.Security.Cryptography;
 using System.Text;
 using Google.Protobuf.Compiler;
+using LorraLia.CLink.Rpc.Generators.CSharp;
 
 namespace LorraLia.CLink.Rpc.Generators.Common;
 
 /// <summary>
 /// For each service of the request, the canonical profile the runtime computes for it
-/// (CLinkProtoRpcProfile): the signature text and the 44 profile bytes. Both ends compare these
+/// (CLinkProtoRpcProfile): the 44 profile bytes of its signature. Both ends compare these
 /// bytes in the handshake, so this must stay byte for byte equal to the runtime's encoding.
 /// </summary>
 public sealed class CanonicalCodegenIr
@@ -46,10 +47,8 @@ public sealed class CanonicalCodegenIr
                         method.OutputType.TrimStart('.')));
                 }
 
-                var fullName = string.IsNullOrWhiteSpace(file.Package) ? service.Name : file.Package + "." + service.Name;
-                var signature = BuildSignature(fullName, methods);
-                services[fullName] = new CanonicalServiceIr(
-                    file.Package, service.Name, fullName, methods, signature, EncodeProfile(methods.Count, signature));
+                var fullName = CLinkCSharpGenerator.GetProtoFullName(file.Package, service.Name);
+                services[fullName] = new CanonicalServiceIr(methods, EncodeProfile(methods.Count, BuildSignature(fullName, methods)));
             }
         }
 
@@ -102,22 +101,13 @@ public sealed class CanonicalCodegenIr
 
 public sealed class CanonicalServiceIr
 {
-    public CanonicalServiceIr(string packageName, string serviceName, string fullName,
-        IReadOnlyList<CanonicalMethodIr> methods, string signature, byte[] profileData)
+    public CanonicalServiceIr(IReadOnlyList<CanonicalMethodIr> methods, byte[] profileData)
     {
-        PackageName = packageName;
-        ServiceName = serviceName;
-        FullName = fullName;
         Methods = methods;
-        Signature = signature;
         ProfileData = profileData;
     }
 
-    public string PackageName { get; }
-    public string ServiceName { get; }
-    public string FullName { get; }
     public IReadOnlyList<CanonicalMethodIr> Methods { get; }
-    public string Signature { get; }
     public byte[] ProfileData { get; }
 }
 

@@ -32,9 +32,9 @@ public sealed class GeneratorModel
             var csharpPrefix = string.IsNullOrEmpty(csharpNamespace) ? "global::" : "global::" + csharpNamespace + ".";
 
             foreach (var enumType in file.EnumType)
-                AddEnum(enums, file, enumType, protoPrefix, csharpPrefix);
+                AddEnum(enums, enumType, protoPrefix, csharpPrefix);
             foreach (var message in file.MessageType)
-                AddMessage(messages, enums, file, message, protoPrefix, csharpPrefix);
+                AddMessage(messages, enums, message, protoPrefix, csharpPrefix);
         }
 
         return new GeneratorModel(messages, enums);
@@ -45,23 +45,23 @@ public sealed class GeneratorModel
     /// that type may share a name, as in protoc's C# output.
     /// </summary>
     private static void AddMessage(Dictionary<string, MessageModel> messages, Dictionary<string, EnumModel> enums,
-        FileDescriptorProto file, DescriptorProto message, string protoPrefix, string csharpPrefix)
+        DescriptorProto message, string protoPrefix, string csharpPrefix)
     {
-        var model = new MessageModel(protoPrefix + message.Name, csharpPrefix + message.Name, message, file);
+        var model = new MessageModel(protoPrefix + message.Name, csharpPrefix + message.Name, message);
         messages[model.FullName] = model;
 
         var nestedProtoPrefix = model.FullName + ".";
         var nestedCSharpPrefix = model.CSharpTypeName + ".Types.";
         foreach (var enumType in message.EnumType)
-            AddEnum(enums, file, enumType, nestedProtoPrefix, nestedCSharpPrefix);
+            AddEnum(enums, enumType, nestedProtoPrefix, nestedCSharpPrefix);
         foreach (var nested in message.NestedType)
-            AddMessage(messages, enums, file, nested, nestedProtoPrefix, nestedCSharpPrefix);
+            AddMessage(messages, enums, nested, nestedProtoPrefix, nestedCSharpPrefix);
     }
 
-    private static void AddEnum(Dictionary<string, EnumModel> enums, FileDescriptorProto file,
+    private static void AddEnum(Dictionary<string, EnumModel> enums,
         EnumDescriptorProto enumType, string protoPrefix, string csharpPrefix)
     {
-        var model = new EnumModel(protoPrefix + enumType.Name, csharpPrefix + enumType.Name, enumType, file);
+        var model = new EnumModel(protoPrefix + enumType.Name, csharpPrefix + enumType.Name);
         enums[model.FullName] = model;
     }
 
@@ -108,12 +108,11 @@ public sealed class GeneratorModel
 
 public sealed class MessageModel
 {
-    public MessageModel(string fullName, string csharpTypeName, DescriptorProto descriptor, FileDescriptorProto file)
+    public MessageModel(string fullName, string csharpTypeName, DescriptorProto descriptor)
     {
         FullName = fullName;
         CSharpTypeName = csharpTypeName;
         Descriptor = descriptor;
-        File = file;
     }
 
     /// <summary>With the leading dot, for example ".pkg.Outer.Inner".</summary>
@@ -121,22 +120,17 @@ public sealed class MessageModel
     /// <summary>Fully qualified with global::, for example "global::Pkg.Outer.Types.Inner".</summary>
     public string CSharpTypeName { get; }
     public DescriptorProto Descriptor { get; }
-    public FileDescriptorProto File { get; }
     public bool IsMapEntry => Descriptor.Options?.MapEntry == true;
 }
 
 public sealed class EnumModel
 {
-    public EnumModel(string fullName, string csharpTypeName, EnumDescriptorProto descriptor, FileDescriptorProto file)
+    public EnumModel(string fullName, string csharpTypeName)
     {
         FullName = fullName;
         CSharpTypeName = csharpTypeName;
-        Descriptor = descriptor;
-        File = file;
     }
 
     public string FullName { get; }
     public string CSharpTypeName { get; }
-    public EnumDescriptorProto Descriptor { get; }
-    public FileDescriptorProto File { get; }
 }

@@ -341,8 +341,10 @@ public sealed partial class CLinkRpcSession : IDisposable
                 }
 
                 // Disposal is checked on every iteration, so a command the executor will never run
-                // cannot hang its waiter until the timeout.
-                if (Volatile.Read(ref owner.disposed) != 0 || owner.disposeCts.IsCancellationRequested)
+                // cannot hang its waiter until the timeout; one it completed just before the stop
+                // still counts.
+                if ((Volatile.Read(ref owner.disposed) != 0 || owner.disposeCts.IsCancellationRequested) &&
+                    Volatile.Read(ref state) != Completed)
                 {
                     throw owner.GetTerminalException();
                 }

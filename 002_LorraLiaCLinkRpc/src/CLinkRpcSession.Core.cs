@@ -222,7 +222,16 @@ public sealed partial class CLinkRpcSession : IDisposable
         ValidateOutboundPayload(payload);
         var correlationId = ClaimStreamCorrelationId();
         var inbound = AddClientInboundStream(correlationId, operationId);
-        PublishClientStream(correlationId, operationId, timeout, cancellationToken, payload, grantCredit: true);
+        try
+        {
+            PublishClientStream(correlationId, operationId, timeout, cancellationToken, payload, inbound);
+        }
+        catch
+        {
+            ReleaseUnpublishedClientStream(correlationId, inbound);
+            throw;
+        }
+
         return new CLinkRpcServerStreamingCall(new CLinkRpcResponseStream(inbound));
     }
 
@@ -239,9 +248,17 @@ public sealed partial class CLinkRpcSession : IDisposable
             throw CreateStreamSlotExhaustedException(correlationId, operationId);
         }
 
-        var outbound = AddOutboundStream(correlationId, operationId, CreateDeadline(timeout));
-        PublishClientStream(correlationId, operationId, timeout, cancellationToken, ReadOnlySpan<byte>.Empty, grantCredit: false);
-        return new CLinkRpcClientStreamingCall(new CLinkRpcRequestStream(this, outbound), response);
+        try
+        {
+            var outbound = AddOutboundStream(correlationId, operationId, CreateDeadline(timeout));
+            PublishClientStream(correlationId, operationId, timeout, cancellationToken, ReadOnlySpan<byte>.Empty, null);
+            return new CLinkRpcClientStreamingCall(new CLinkRpcRequestStream(this, outbound), response);
+        }
+        catch
+        {
+            ReleaseUnpublishedClientStream(correlationId, null);
+            throw;
+        }
     }
 
     public CLinkRpcDuplexStreamingCall StartDuplexStreamingCall(
@@ -252,11 +269,19 @@ public sealed partial class CLinkRpcSession : IDisposable
         ThrowIfStopped();
         var correlationId = ClaimStreamCorrelationId();
         var inbound = AddClientInboundStream(correlationId, operationId);
-        var outbound = AddOutboundStream(correlationId, operationId, CreateDeadline(timeout));
-        PublishClientStream(correlationId, operationId, timeout, cancellationToken, ReadOnlySpan<byte>.Empty, grantCredit: true);
-        return new CLinkRpcDuplexStreamingCall(
-            new CLinkRpcRequestStream(this, outbound),
-            new CLinkRpcResponseStream(inbound));
+        try
+        {
+            var outbound = AddOutboundStream(correlationId, operationId, CreateDeadline(timeout));
+            PublishClientStream(correlationId, operationId, timeout, cancellationToken, ReadOnlySpan<byte>.Empty, inbound);
+            return new CLinkRpcDuplexStreamingCall(
+                new CLinkRpcRequestStream(this, outbound),
+                new CLinkRpcResponseStream(inbound));
+        }
+        catch
+        {
+            ReleaseUnpublishedClientStream(correlationId, inbound);
+            throw;
+        }
     }
 
     internal static ulong BuildCorrelationId(int index, int generation) =>
@@ -545,7 +570,7 @@ public sealed partial class CLinkRpcSession : IDisposable
                 SendFrame(CLinkRpcFrameKind.Response, slot.CorrelationId, slot.OperationId, slot.Payload, timeout: null);
                 return;
             case SessionCommandKind.UnaryHandlerError:
-                SendFrame(CLinkRpcFrameKind.Error, slot.CorrelationId, slot.OperationId, CreateHandlerErrorPayload(slot.Exception!), timeout: null);
+                SendFrame(CLinkRpcFrameKind.Error, slot.CorrelationId, slot.OperationId, CreateHandlerErrorPayload(slot.Exception!, slot.CorrelationId, slot.OperationId), timeout: null);
                 return;
         }
     }
@@ -748,7 +773,7 @@ public sealed partial class CLinkRpcSession : IDisposable
 
             if (onRing)
             {
-                SendFrame(CLinkRpcFrameKind.Error, correlationId, operationId, CreateHandlerErrorPayload(ex), timeout: null);
+                SendFrame(CLinkRpcFrameKind.Error, correlationId, operationId, CreateHandlerErrorPayload(ex, correlationId, operationId), timeout: null);
                 return;
             }
 
@@ -785,12 +810,14 @@ public sealed partial class CLinkRpcSession : IDisposable
         }
     }
 
-    private static byte[] CreateHandlerErrorPayload(Exception exception) => exception switch
+    /// <summary>
+    /// A handler's exception reaches the caller with the status ToStreamException gives it.
+    /// </summary>
+    private byte[] CreateHandlerErrorPayload(Exception exception, ulong correlationId, uint operationId)
     {
-        CLinkRpcException rpcException => CLinkRpcProtocol.CreateErrorPayload(rpcException.StatusCode, rpcException.RpcMessage),
-        OperationCanceledException => CLinkRpcProtocol.CreateErrorPayload(499, exception.Message),
-        _ => CLinkRpcProtocol.CreateErrorPayload(500, exception.Message),
-    };
+        var error = ToStreamException(exception, correlationId, operationId, CLinkRpcErrorOrigin.Local);
+        return CLinkRpcProtocol.CreateErrorPayload(error.StatusCode, error.RpcMessage);
+    }
 
     private static void ValidateHandlerResponseLength(int length, int maxLength)
     {
@@ -855,6 +882,9 @@ public sealed partial class CLinkRpcSession : IDisposable
         var operationId = header.OperationId;
         if (!streamHandlers.TryGetValue(operationId, out var handler))
         {
+            // Like every refusal of an open, it leaves a tombstone for the frames the caller sends
+            // before the refusal reaches it.
+            RecordStreamTombstone(correlationId, operationId, GetCancellationTombstoneKinds(correlationId, true, true));
             SendFrame(
                 CLinkRpcFrameKind.Error,
                 correlationId,
@@ -886,9 +916,20 @@ public sealed partial class CLinkRpcSession : IDisposable
             }
         }
 
-        var outbound = handler.Kind == CLinkRpcStreamMethodKind.ClientStreaming
-            ? null
-            : AddOutboundStream(correlationId, operationId, long.MaxValue);
+        OutboundStreamState? outbound;
+        try
+        {
+            outbound = handler.Kind == CLinkRpcStreamMethodKind.ClientStreaming
+                ? null
+                : AddOutboundStream(correlationId, operationId, long.MaxValue);
+        }
+        catch (CLinkRpcException ex)
+        {
+            inbound?.Dispose(false);
+            SendStreamResourceExhausted(correlationId, operationId, ex.RpcMessage);
+            return;
+        }
+
         Interlocked.Exchange(ref serverStreamCancellations[GetStreamSlotIndex(correlationId)], new CancellationTokenSource())?.Dispose();
         if (inbound is not null)
         {
@@ -929,8 +970,16 @@ public sealed partial class CLinkRpcSession : IDisposable
                 $"CLinkRPC payload of {start.TotalPayloadBytes} bytes exceeds the buffered message limit {options.MaxBufferedMessageBytes}.");
         }
 
-        if (!payloadAssemblies.TryAdd(new PayloadAssemblyKey(header.CorrelationId, header.OperationId), PayloadAssembly.Create(start, null)))
+        InboundStreamState? streamState = null;
+        if (start.TargetKind == CLinkRpcFrameKind.StreamItem && !TryReserveStreamItemPayload(header, start, out streamState))
         {
+            return;
+        }
+
+        var assembly = PayloadAssembly.Create(start, streamState);
+        if (!payloadAssemblies.TryAdd(new PayloadAssemblyKey(header.CorrelationId, header.OperationId), assembly))
+        {
+            assembly.Dispose();
             throw CreateStreamProtocolException(header, "CLinkRPC payload started twice.");
         }
     }
@@ -971,12 +1020,14 @@ public sealed partial class CLinkRpcSession : IDisposable
             switch (assembly.TargetKind)
             {
                 case CLinkRpcFrameKind.StreamItem:
-                    HandleStreamItemPayload(target, assembly.StreamSequence, assembly.Payload);
+                    assembly.TransferStreamItem();
                     break;
                 case CLinkRpcFrameKind.Request:
                 case CLinkRpcFrameKind.Response:
                 case CLinkRpcFrameKind.Error:
+                case CLinkRpcFrameKind.Goodbye:
                 case CLinkRpcFrameKind.StreamOpen:
+                case CLinkRpcFrameKind.StreamCancel:
                     HandleFrame(target, assembly.Payload);
                     break;
                 default:
@@ -998,46 +1049,73 @@ public sealed partial class CLinkRpcSession : IDisposable
         ulong correlationId,
         uint operationId,
         ReadOnlySpan<byte> payload,
-        TimeSpan? timeout)
+        TimeSpan? timeout,
+        StreamCallLifetime? lifetime = null)
     {
         // Held across every frame of a chunked payload, so no other frame lands between them.
         lock (logicalSendGate)
         {
             if (RpcFrameHeader.Size + payload.Length > GetMaxOutboundFrameBytes())
             {
-                SendChunkedPayload(kind, correlationId, operationId, payload, 0, timeout);
+                SendChunkedPayload(kind, correlationId, operationId, payload, 0, timeout, lifetime);
                 return;
             }
 
-            SendPhysicalFrame(kind, correlationId, operationId, payload, timeout);
+            SendPhysicalFrame(kind, correlationId, operationId, payload, timeout, lifetime);
         }
     }
 
+    /// <summary>
+    /// A frame of a caller's stream call is sent in the slices of its lifetime, so a blocked send
+    /// notices the call's cancellation and deadline.
+    /// </summary>
     private void SendPhysicalFrame(
         CLinkRpcFrameKind kind,
         ulong correlationId,
         uint operationId,
         ReadOnlySpan<byte> payload,
-        TimeSpan? timeout)
+        TimeSpan? timeout,
+        StreamCallLifetime? lifetime = null)
     {
-        var sendTimeout = timeout ?? options.CallTimeout;
-        if (transport is ICLinkRpcScopedSendTransport scoped)
-        {
-            scoped.Send(kind, correlationId, operationId, payload, sendTimeout);
-            return;
-        }
-
+        var scoped = transport as ICLinkRpcScopedSendTransport;
         var length = RpcFrameHeader.Size + payload.Length;
-        var frame = ArrayPool<byte>.Shared.Rent(length);
+        var frame = scoped is null ? ArrayPool<byte>.Shared.Rent(length) : null;
         try
         {
-            CLinkRpcProtocol.WriteFrameHeader(frame, kind, correlationId, operationId, payload.Length);
-            payload.CopyTo(frame.AsSpan(RpcFrameHeader.Size));
-            transport.Send(frame.AsSpan(0, length), sendTimeout);
+            if (frame is not null)
+            {
+                CLinkRpcProtocol.WriteFrameHeader(frame, kind, correlationId, operationId, payload.Length);
+                payload.CopyTo(frame.AsSpan(RpcFrameHeader.Size));
+            }
+
+            while (true)
+            {
+                var sendTimeout = lifetime?.GetControlledSendSlice(lifetime.IsPeerVisible) ?? timeout ?? options.CallTimeout;
+                try
+                {
+                    if (scoped is not null)
+                    {
+                        scoped.Send(kind, correlationId, operationId, payload, sendTimeout);
+                    }
+                    else
+                    {
+                        transport.Send(frame.AsSpan(0, length), sendTimeout);
+                    }
+
+                    return;
+                }
+                catch (TimeoutException) when (lifetime is not null)
+                {
+                    // The next slice checks the call again.
+                }
+            }
         }
         finally
         {
-            ArrayPool<byte>.Shared.Return(frame);
+            if (frame is not null)
+            {
+                ArrayPool<byte>.Shared.Return(frame);
+            }
         }
     }
 
@@ -1051,7 +1129,8 @@ public sealed partial class CLinkRpcSession : IDisposable
         uint operationId,
         ReadOnlySpan<byte> payload,
         ulong sequence,
-        TimeSpan? timeout)
+        TimeSpan? timeout,
+        StreamCallLifetime? lifetime = null)
     {
         var chunkBytes = GetMaxOutboundFrameBytes() - RpcFrameHeader.Size - sizeof(int);
         if (chunkBytes <= 0)
@@ -1061,7 +1140,7 @@ public sealed partial class CLinkRpcSession : IDisposable
 
         Span<byte> start = stackalloc byte[CLinkRpcPayloadStart.Size];
         new CLinkRpcPayloadStart(kind, payload.Length, sequence).Write(start);
-        SendPhysicalFrame(CLinkRpcFrameKind.PayloadStart, correlationId, operationId, start, timeout);
+        SendPhysicalFrame(CLinkRpcFrameKind.PayloadStart, correlationId, operationId, start, timeout, lifetime);
         var chunk = ArrayPool<byte>.Shared.Rent(sizeof(int) + chunkBytes);
         try
         {
@@ -1070,7 +1149,7 @@ public sealed partial class CLinkRpcSession : IDisposable
                 var part = payload.Slice(offset, Math.Min(chunkBytes, payload.Length - offset));
                 BinaryPrimitives.WriteInt32LittleEndian(chunk, offset);
                 part.CopyTo(chunk.AsSpan(sizeof(int)));
-                SendPhysicalFrame(CLinkRpcFrameKind.PayloadChunk, correlationId, operationId, chunk.AsSpan(0, sizeof(int) + part.Length), timeout);
+                SendPhysicalFrame(CLinkRpcFrameKind.PayloadChunk, correlationId, operationId, chunk.AsSpan(0, sizeof(int) + part.Length), timeout, lifetime);
             }
         }
         finally
@@ -1078,7 +1157,7 @@ public sealed partial class CLinkRpcSession : IDisposable
             ArrayPool<byte>.Shared.Return(chunk);
         }
 
-        SendPhysicalFrame(CLinkRpcFrameKind.PayloadEnd, correlationId, operationId, ReadOnlySpan<byte>.Empty, timeout);
+        SendPhysicalFrame(CLinkRpcFrameKind.PayloadEnd, correlationId, operationId, ReadOnlySpan<byte>.Empty, timeout, lifetime);
     }
 
     internal void GrantStreamCredit(InboundStreamState state, uint items, ulong bytes)
@@ -1127,7 +1206,8 @@ public sealed partial class CLinkRpcSession : IDisposable
 
     /// <summary>
     /// Opens the caller's stream at the peer under its lifetime, which then carries the call's
-    /// cancellation token and deadline.
+    /// cancellation token and deadline; the caller's response stream, if any, gets its first
+    /// credit with the open.
     /// </summary>
     private void PublishClientStream(
         ulong correlationId,
@@ -1135,7 +1215,7 @@ public sealed partial class CLinkRpcSession : IDisposable
         TimeSpan timeout,
         CancellationToken cancellationToken,
         ReadOnlySpan<byte> payload,
-        bool grantCredit)
+        InboundStreamState? inbound)
     {
         var lifetime = new StreamCallLifetime(this, correlationId, operationId, CreateDeadline(timeout));
         Volatile.Write(ref clientStreamLifetimes[GetStreamSlotIndex(correlationId)], lifetime);
@@ -1149,15 +1229,12 @@ public sealed partial class CLinkRpcSession : IDisposable
         {
             lock (logicalSendGate)
             {
-                SendFrame(CLinkRpcFrameKind.StreamOpen, correlationId, operationId, payload, timeout: null);
-                if (grantCredit)
+                SendFrame(CLinkRpcFrameKind.StreamOpen, correlationId, operationId, payload, timeout: null, lifetime);
+                lifetime.MarkPeerVisible();
+                // A peer that already ended the stream gets no credit for it.
+                if (inbound is not null && !lifetime.HasDeferredPeerTerminal)
                 {
-                    SendFrame(
-                        CLinkRpcFrameKind.StreamCredit,
-                        correlationId,
-                        operationId,
-                        CLinkRpcProtocol.CreateStreamCreditPayload((uint)options.StreamReceiveWindowItems, (ulong)streamReceiveWindowBytes),
-                        timeout: null);
+                    GrantStreamCredit(inbound, (uint)options.StreamReceiveWindowItems, (ulong)streamReceiveWindowBytes);
                 }
             }
         }
@@ -1165,12 +1242,22 @@ public sealed partial class CLinkRpcSession : IDisposable
         {
             var exception = ToStreamException(ex, correlationId, operationId, CLinkRpcErrorOrigin.Transport);
             lifetime.MarkPublicationFailed();
-            FailClientStreamLifetime(lifetime, exception, true, false);
+            FailClientStreamLifetime(lifetime, exception, true, lifetime.IsPeerVisible);
             throw exception;
         }
 
-        lifetime.MarkPeerVisible();
         lifetime.MarkPublished();
+    }
+
+    /// <summary>
+    /// A start that failed hands the caller no call, so it gives back the stream's slots and its
+    /// receive window here.
+    /// </summary>
+    private void ReleaseUnpublishedClientStream(ulong correlationId, InboundStreamState? inbound)
+    {
+        inbound?.Dispose(false);
+        RemoveOutboundStream(correlationId, out _);
+        RemoveStreamUnaryResponse(correlationId, out _);
     }
 
     /// <summary>
@@ -1248,7 +1335,11 @@ public sealed partial class CLinkRpcSession : IDisposable
     {
         RemoveInboundStream(state.CorrelationId, out _);
         state.Fail(exception);
-        TrySendStreamCancel(state.CorrelationId, state.OperationId, exception);
+        // A stream the peer cancelled, which fired its handler's token, is not cancelled back.
+        if (!GetServerStreamCancellationToken(state.CorrelationId).IsCancellationRequested)
+        {
+            TrySendStreamCancel(state.CorrelationId, state.OperationId, exception);
+        }
     }
 
     internal void FailOutboundAfterSend(OutboundStreamState state, Exception exception)
@@ -1355,15 +1446,22 @@ public sealed partial class CLinkRpcSession : IDisposable
             return false;
         }
 
+        // A peer terminal that meets a call still publishing is left to MarkPublished.
         if (!HasStreamCorrelation(correlationId) &&
-            Volatile.Read(ref clientStreamLifetimes[GetStreamSlotIndex(correlationId)]) is { } lifetime &&
-            lifetime.CorrelationId == correlationId)
+            GetClientStreamLifetime(correlationId) is { } lifetime &&
+            !lifetime.TryDeferPeerTerminal())
         {
             ReleaseClientStreamLifetime(lifetime);
         }
 
         return true;
     }
+
+    private StreamCallLifetime? GetClientStreamLifetime(ulong correlationId) =>
+        Volatile.Read(ref clientStreamLifetimes[GetStreamSlotIndex(correlationId)]) is { } lifetime &&
+        lifetime.CorrelationId == correlationId
+            ? lifetime
+            : null;
 
     private void RecordStreamTombstone(ulong correlationId, uint operationId, StreamLateFrameKind permittedKinds)
     {

@@ -145,6 +145,7 @@ public sealed partial class CLinkRpcSession : IDisposable
         uint operationId,
         string message)
     {
+        RecordStreamTombstone(correlationId, operationId, GetCancellationTombstoneKinds(correlationId, true, true));
         SendFrame(
             CLinkRpcFrameKind.Error,
             correlationId,
@@ -219,16 +220,20 @@ public sealed partial class CLinkRpcSession : IDisposable
         ProcessStreamItemPayload(state, header, sequence, payload[sizeof(ulong)..]);
     }
 
-    private void HandleStreamItemPayload(
+    /// <summary>
+    /// A chunked item counts against its stream's receive window from its PayloadStart on; false
+    /// drops the item of a stream that already ended.
+    /// </summary>
+    private bool TryReserveStreamItemPayload(
         CLinkRpcFrameHeader header,
-        ulong sequence,
-        ReadOnlySpan<byte> payload)
+        CLinkRpcPayloadStart start,
+        out InboundStreamState? state)
     {
-        if (!TryGetInboundStream(header.CorrelationId, out var state))
+        if (!TryGetInboundStream(header.CorrelationId, out state))
         {
             if (TryIgnoreStreamTombstone(header, StreamLateFrameKind.InboundData))
             {
-                return;
+                return false;
             }
 
             throw CreateStreamProtocolException(
@@ -236,7 +241,8 @@ public sealed partial class CLinkRpcSession : IDisposable
                 "CLinkRPC chunked StreamItem does not match an active inbound stream.");
         }
 
-        ProcessStreamItemPayload(state, header, sequence, payload);
+        state.Reserve(start.StreamSequence, start.TotalPayloadBytes);
+        return true;
     }
 
     private void ProcessStreamItemPayload(
@@ -275,6 +281,15 @@ public sealed partial class CLinkRpcSession : IDisposable
         }
 
         var finalSequence = BinaryPrimitives.ReadUInt64LittleEndian(payload);
+        // The caller's request side of a duplex call ends with its response side, before its
+        // reader learns of it: the peer's handler has returned and reads nothing more, so nothing
+        // more is sent to it.
+        if (GetClientStreamLifetime(header.CorrelationId) is not null &&
+            TryGetOutboundStream(header.CorrelationId, out var outbound))
+        {
+            CompleteOutboundStream(outbound);
+        }
+
         // The completion is delivered to the reader before the tombstone is recorded and the slot
         // removed. Late item frames then find the tombstone rather than a missing stream.
         state.Complete(finalSequence);
@@ -549,7 +564,8 @@ public sealed partial class CLinkRpcSession : IDisposable
                 state.CorrelationId,
                 state.OperationId,
                 payload,
-                timeout: null);
+                timeout: null,
+                GetClientStreamLifetime(state.CorrelationId));
             // The outbound stream is marked complete only after the completion frame has been
             // sent; if the send throws, it stays active.
             CompleteOutboundStream(state);
@@ -677,6 +693,7 @@ public sealed partial class CLinkRpcSession : IDisposable
         ReadOnlySpan<byte> payload,
         CancellationToken cancellationToken)
     {
+        var lifetime = GetClientStreamLifetime(correlationId);
         // checked stops the int from wrapping to a small or negative size for a payload near
         // int.MaxValue.
         var frameLength = checked(sizeof(ulong) + payload.Length);
@@ -692,7 +709,8 @@ public sealed partial class CLinkRpcSession : IDisposable
                 operationId,
                 payload,
                 sequence,
-                timeout: null);
+                timeout: null,
+                lifetime);
             return;
         }
 
@@ -708,7 +726,8 @@ public sealed partial class CLinkRpcSession : IDisposable
                 correlationId,
                 operationId,
                 frame,
-                timeout: null);
+                timeout: null,
+                lifetime);
             return;
         }
 
@@ -723,7 +742,8 @@ public sealed partial class CLinkRpcSession : IDisposable
                 correlationId,
                 operationId,
                 frame,
-                timeout: null);
+                timeout: null,
+                lifetime);
         }
         finally
         {

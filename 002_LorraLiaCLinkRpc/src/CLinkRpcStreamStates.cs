@@ -18,6 +18,7 @@ internal sealed class InboundStreamState
     private int currentLength;
     private bool currentRented;
     private long bufferedBytes;
+    private int reservedItems;
     private uint consumedItems;
     private ulong consumedBytes;
     private ulong nextSequence;
@@ -57,20 +58,29 @@ internal sealed class InboundStreamState
                 return;
             }
 
-            if (sequence != nextSequence)
-            {
-                throw CreateProtocolException($"CLinkRPC stream item sequence {sequence} arrived where {nextSequence} was expected.");
-            }
-
-            if (items.Count >= windowItems || bufferedBytes + payload.Length > windowBytes)
-            {
-                throw CreateProtocolException("CLinkRPC stream item exceeds the granted receive window.");
-            }
-
+            CheckWindow(sequence, payload.Length);
             var buffer = ArrayPool<byte>.Shared.Rent(payload.Length);
             payload.CopyTo(buffer);
             bufferedBytes += payload.Length;
             AddItem(buffer, payload.Length, true, true);
+        }
+    }
+
+    /// <summary>
+    /// Counts a chunked item's bytes and its place against the window before its chunks arrive;
+    /// EnqueueReserved or ReleaseReserved ends the reservation.
+    /// </summary>
+    public void Reserve(ulong sequence, int length)
+    {
+        lock (gate)
+        {
+            if (!completed && !disposed && failure is null)
+            {
+                CheckWindow(sequence, length);
+            }
+
+            bufferedBytes += length;
+            reservedItems++;
         }
     }
 
@@ -86,6 +96,11 @@ internal sealed class InboundStreamState
                 return false;
             }
 
+            if (countsItem)
+            {
+                reservedItems--;
+            }
+
             AddItem(buffer, length, rented, countsItem);
             return true;
         }
@@ -96,6 +111,10 @@ internal sealed class InboundStreamState
         lock (gate)
         {
             bufferedBytes -= length;
+            if (countsItem)
+            {
+                reservedItems--;
+            }
         }
     }
 
@@ -229,6 +248,19 @@ internal sealed class InboundStreamState
         }
 
         ReleaseWindow();
+    }
+
+    private void CheckWindow(ulong sequence, int length)
+    {
+        if (sequence != nextSequence)
+        {
+            throw CreateProtocolException($"CLinkRPC stream item sequence {sequence} arrived where {nextSequence} was expected.");
+        }
+
+        if (items.Count + reservedItems >= windowItems || bufferedBytes + length > windowBytes)
+        {
+            throw CreateProtocolException("CLinkRPC stream item exceeds the granted receive window.");
+        }
     }
 
     private void AddItem(byte[] buffer, int length, bool rented, bool countsItem)

@@ -120,4 +120,67 @@ public sealed class StreamingCallTests : IDisposable
         using var next = client.StartServerStreamingCall(client.Service.Methods[4], "3"u8);
         Assert.Equal(["0", "1", "2"], ReadAll(next.ResponseStream));
     }
+
+    [Fact]
+    public void RefusedCanceledEndedAndLongWordedStreamsEndOnlyTheirOwnCall()
+    {
+        void UnaryCallStillWorks()
+        {
+            using var response = client.Call(client.Service.Methods[0], "ok"u8);
+            Assert.Equal("ok", Encoding.ASCII.GetString(response.Span));
+        }
+
+        int StatusOf(Action action) => Assert.Throws<CLinkRpcException>(action).StatusCode;
+
+        using (var unknown = client.Session.StartServerStreamingCall(77, "x"u8, TimeSpan.FromSeconds(5)))
+        {
+            Assert.Equal(CLinkRpcStatusCodes.StatusNotFound, StatusOf(() => unknown.ResponseStream.MoveNext()));
+        }
+
+        UnaryCallStillWorks();
+
+        // Sixteen open client streams hold the server's whole stream receive budget.
+        var open = Enumerable.Range(0, 16).Select(_ => client.StartClientStreamingCall(client.Service.Methods[5])).ToList();
+        using (var refused = client.StartDuplexStreamingCall(client.Service.Methods[6]))
+        {
+            Assert.Equal(CLinkRpcStatusCodes.StatusResourceExhausted, StatusOf(() => refused.ResponseStream.MoveNext()));
+        }
+
+        UnaryCallStillWorks();
+        open.ForEach(call => call.Dispose());
+
+        // Each start with a canceled token gives its receive window back.
+        using var canceled = new CancellationTokenSource();
+        canceled.Cancel();
+        for (var index = 0; index < 17; index++)
+        {
+            Assert.Equal(CLinkRpcStatusCodes.StatusCanceled, StatusOf(() =>
+                client.StartServerStreamingCall(client.Service.Methods[4], "1"u8, cancellationToken: canceled.Token)));
+        }
+
+        using (var next = client.StartServerStreamingCall(client.Service.Methods[4], "1"u8))
+        {
+            Assert.Equal(["0"], ReadAll(next.ResponseStream));
+        }
+
+        // The handler returned, so the request side is over too and sends nothing late.
+        using (var ended = client.StartDuplexStreamingCall(client.Service.Methods[6]))
+        {
+            ended.RequestStream.Write("once"u8);
+            Assert.Equal(["once"], ReadAll(ended.ResponseStream));
+            Assert.Throws<CLinkRpcException>(() => ended.RequestStream.Write("late"u8));
+        }
+
+        UnaryCallStillWorks();
+
+        // The error names the 5000-character input, so its cancel travels in chunks.
+        using (var wordy = client.StartServerStreamingCall(client.Service.Methods[4], Encoding.ASCII.GetBytes(new string('x', 5000))))
+        {
+            var thrown = Assert.Throws<CLinkRpcException>(() => wordy.ResponseStream.MoveNext());
+            Assert.Equal(CLinkRpcStatusCodes.StatusInternalError, thrown.StatusCode);
+            Assert.Contains(new string('x', 3000), thrown.Message);
+        }
+
+        UnaryCallStillWorks();
+    }
 }

@@ -6,7 +6,7 @@ namespace LorraLia.CLink.Rpc.Tests;
 /// <summary>
 /// A hand-written service: 0 echoes (span handler), 1 echoes in upper case (owned handler),
 /// 2 throws, 3 sleeps past a caller's timeout, 4 streams the request's items back, 5 sums what
-/// the client streams, 6 echoes each duplex item, 7 returns a response as large as the request
+/// the client streams, 6 echoes each duplex item (and returns after "once"), 7 returns a response as large as the request
 /// asks.
 /// </summary>
 internal sealed class TestService : CLinkProtoRpcServiceBase
@@ -94,6 +94,10 @@ internal sealed class TestService : CLinkProtoRpcServiceBase
                     while (requests.MoveNext(token))
                     {
                         responses.Write(requests.Current, token);
+                        if (requests.Current.SequenceEqual("once"u8))
+                        {
+                            return;
+                        }
                     }
                 }),
             new(7, "Big", "tests.Bytes", "tests.Bytes", static (service, context, method, request, response, token) =>
