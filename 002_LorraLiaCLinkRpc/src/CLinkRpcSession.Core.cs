@@ -222,16 +222,7 @@ public sealed partial class CLinkRpcSession : IDisposable
         ValidateOutboundPayload(payload);
         var correlationId = ClaimStreamCorrelationId();
         var inbound = AddClientInboundStream(correlationId, operationId);
-        try
-        {
-            PublishClientStream(correlationId, operationId, timeout, cancellationToken, payload, inbound);
-        }
-        catch
-        {
-            ReleaseUnpublishedClientStream(correlationId, inbound);
-            throw;
-        }
-
+        StartClientStream(correlationId, operationId, timeout, cancellationToken, payload, inbound, requests: false);
         return new CLinkRpcServerStreamingCall(new CLinkRpcResponseStream(inbound));
     }
 
@@ -248,17 +239,8 @@ public sealed partial class CLinkRpcSession : IDisposable
             throw CreateStreamSlotExhaustedException(correlationId, operationId);
         }
 
-        try
-        {
-            var outbound = AddOutboundStream(correlationId, operationId, CreateDeadline(timeout));
-            PublishClientStream(correlationId, operationId, timeout, cancellationToken, ReadOnlySpan<byte>.Empty, null);
-            return new CLinkRpcClientStreamingCall(new CLinkRpcRequestStream(this, outbound), response);
-        }
-        catch
-        {
-            ReleaseUnpublishedClientStream(correlationId, null);
-            throw;
-        }
+        var outbound = StartClientStream(correlationId, operationId, timeout, cancellationToken, ReadOnlySpan<byte>.Empty, null, requests: true);
+        return new CLinkRpcClientStreamingCall(new CLinkRpcRequestStream(this, outbound!), response);
     }
 
     public CLinkRpcDuplexStreamingCall StartDuplexStreamingCall(
@@ -269,19 +251,10 @@ public sealed partial class CLinkRpcSession : IDisposable
         ThrowIfStopped();
         var correlationId = ClaimStreamCorrelationId();
         var inbound = AddClientInboundStream(correlationId, operationId);
-        try
-        {
-            var outbound = AddOutboundStream(correlationId, operationId, CreateDeadline(timeout));
-            PublishClientStream(correlationId, operationId, timeout, cancellationToken, ReadOnlySpan<byte>.Empty, inbound);
-            return new CLinkRpcDuplexStreamingCall(
-                new CLinkRpcRequestStream(this, outbound),
-                new CLinkRpcResponseStream(inbound));
-        }
-        catch
-        {
-            ReleaseUnpublishedClientStream(correlationId, inbound);
-            throw;
-        }
+        var outbound = StartClientStream(correlationId, operationId, timeout, cancellationToken, ReadOnlySpan<byte>.Empty, inbound, requests: true);
+        return new CLinkRpcDuplexStreamingCall(
+            new CLinkRpcRequestStream(this, outbound!),
+            new CLinkRpcResponseStream(inbound));
     }
 
     internal static ulong BuildCorrelationId(int index, int generation) =>
@@ -1065,10 +1038,6 @@ public sealed partial class CLinkRpcSession : IDisposable
         }
     }
 
-    /// <summary>
-    /// A frame of a caller's stream call is sent in the slices of its lifetime, so a blocked send
-    /// notices the call's cancellation and deadline.
-    /// </summary>
     private void SendPhysicalFrame(
         CLinkRpcFrameKind kind,
         ulong correlationId,
@@ -1077,45 +1046,39 @@ public sealed partial class CLinkRpcSession : IDisposable
         TimeSpan? timeout,
         StreamCallLifetime? lifetime = null)
     {
-        var scoped = transport as ICLinkRpcScopedSendTransport;
+        // A frame of a caller's stream call is sent in the slices of its lifetime, so a blocked
+        // send notices the call's cancellation and deadline.
+        while (lifetime is not null)
+        {
+            try
+            {
+                SendPhysicalFrame(kind, correlationId, operationId, payload, lifetime.GetControlledSendSlice(lifetime.IsPeerVisible));
+                return;
+            }
+            catch (TimeoutException)
+            {
+                // The next slice checks the call again.
+            }
+        }
+
+        var sendTimeout = timeout ?? options.CallTimeout;
+        if (transport is ICLinkRpcScopedSendTransport scoped)
+        {
+            scoped.Send(kind, correlationId, operationId, payload, sendTimeout);
+            return;
+        }
+
         var length = RpcFrameHeader.Size + payload.Length;
-        var frame = scoped is null ? ArrayPool<byte>.Shared.Rent(length) : null;
+        var frame = ArrayPool<byte>.Shared.Rent(length);
         try
         {
-            if (frame is not null)
-            {
-                CLinkRpcProtocol.WriteFrameHeader(frame, kind, correlationId, operationId, payload.Length);
-                payload.CopyTo(frame.AsSpan(RpcFrameHeader.Size));
-            }
-
-            while (true)
-            {
-                var sendTimeout = lifetime?.GetControlledSendSlice(lifetime.IsPeerVisible) ?? timeout ?? options.CallTimeout;
-                try
-                {
-                    if (scoped is not null)
-                    {
-                        scoped.Send(kind, correlationId, operationId, payload, sendTimeout);
-                    }
-                    else
-                    {
-                        transport.Send(frame.AsSpan(0, length), sendTimeout);
-                    }
-
-                    return;
-                }
-                catch (TimeoutException) when (lifetime is not null)
-                {
-                    // The next slice checks the call again.
-                }
-            }
+            CLinkRpcProtocol.WriteFrameHeader(frame, kind, correlationId, operationId, payload.Length);
+            payload.CopyTo(frame.AsSpan(RpcFrameHeader.Size));
+            transport.Send(frame.AsSpan(0, length), sendTimeout);
         }
         finally
         {
-            if (frame is not null)
-            {
-                ArrayPool<byte>.Shared.Return(frame);
-            }
+            ArrayPool<byte>.Shared.Return(frame);
         }
     }
 
@@ -1205,6 +1168,34 @@ public sealed partial class CLinkRpcSession : IDisposable
     }
 
     /// <summary>
+    /// A start that fails hands the caller no call, so it gives back the stream's slots and its
+    /// receive window here.
+    /// </summary>
+    private OutboundStreamState? StartClientStream(
+        ulong correlationId,
+        uint operationId,
+        TimeSpan timeout,
+        CancellationToken cancellationToken,
+        ReadOnlySpan<byte> payload,
+        InboundStreamState? inbound,
+        bool requests)
+    {
+        try
+        {
+            var outbound = requests ? AddOutboundStream(correlationId, operationId, CreateDeadline(timeout)) : null;
+            PublishClientStream(correlationId, operationId, timeout, cancellationToken, payload, inbound);
+            return outbound;
+        }
+        catch
+        {
+            inbound?.Dispose(false);
+            RemoveOutboundStream(correlationId, out _);
+            RemoveStreamUnaryResponse(correlationId, out _);
+            throw;
+        }
+    }
+
+    /// <summary>
     /// Opens the caller's stream at the peer under its lifetime, which then carries the call's
     /// cancellation token and deadline; the caller's response stream, if any, gets its first
     /// credit with the open.
@@ -1247,17 +1238,6 @@ public sealed partial class CLinkRpcSession : IDisposable
         }
 
         lifetime.MarkPublished();
-    }
-
-    /// <summary>
-    /// A start that failed hands the caller no call, so it gives back the stream's slots and its
-    /// receive window here.
-    /// </summary>
-    private void ReleaseUnpublishedClientStream(ulong correlationId, InboundStreamState? inbound)
-    {
-        inbound?.Dispose(false);
-        RemoveOutboundStream(correlationId, out _);
-        RemoveStreamUnaryResponse(correlationId, out _);
     }
 
     /// <summary>
