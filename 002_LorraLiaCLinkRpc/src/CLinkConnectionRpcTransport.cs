@@ -28,14 +28,14 @@ public sealed class CLinkConnectionRpcTransport :
     public CLinkConnectionRpcTransport(CLinkConnection connection, int maxFrameBytes)
     {
         this.connection = connection ?? throw new ArgumentNullException(nameof(connection));
-        // The lease keeps the native connection alive while this transport exists, and Dispose
-        // releases it.
-        connectionLease = connection.DangerousAddRefLease();
-        scopedFrameReader = new ScopedFrameReader(this);
         if (maxFrameBytes <= 0)
         {
             throw new ArgumentOutOfRangeException(nameof(maxFrameBytes));
         }
+        // The lease keeps the native connection alive while this transport exists, and Dispose
+        // releases it.
+        connectionLease = connection.DangerousAddRefLease();
+        scopedFrameReader = new ScopedFrameReader(this);
 
         MaxFrameBytes = maxFrameBytes;
         // One buffer of MaxFrameBytes is allocated per transport. Receive overwrites it on every

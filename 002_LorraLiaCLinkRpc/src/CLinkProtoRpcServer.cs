@@ -221,6 +221,12 @@ public sealed class CLinkProtoRpcServer : IDisposable
                 handlers,
                 streams);
             rpcSessions.Add(rpcSession);
+            // A Dispose that began meanwhile may have drained the bag before this Add, so the
+            // session is disposed here as well; a second Dispose is a no-op.
+            if (Interlocked.CompareExchange(ref disposed, 0, 0) != 0)
+            {
+                rpcSession.Dispose();
+            }
             // Set to null once ownership passes to the bag, so the catch only disposes a session
             // that was never registered.
             rpcSession = null;

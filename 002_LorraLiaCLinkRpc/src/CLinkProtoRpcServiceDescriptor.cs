@@ -89,8 +89,12 @@ public sealed class CLinkProtoRpcServiceDescriptor
                 nameof(method));
         }
 
-        // The span handler is called without a null check here. A unary method built with only an
-        // owned handler would fail at this point.
+        if (method.Handler == null)
+        {
+            throw new InvalidOperationException(
+                $"Generated proto RPC method {method.Name} does not have a span response handler.");
+        }
+
         return Invoke(service, context, method, request, response, cancellationToken);
     }
 

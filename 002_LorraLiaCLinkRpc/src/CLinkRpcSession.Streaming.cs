@@ -60,7 +60,12 @@ internal sealed class StreamCallLifetime
             owner.FailClientStreamLifetime(this, exception, true, false);
             throw exception;
         }
-        // State is read only once, so a caller that lost the race above still throws here.
+        // A caller that lost the race above reads the state again, so it throws here too when the
+        // winner made it Terminal.
+        if (state == CancelPending)
+        {
+            state = Volatile.Read(ref publicationState);
+        }
         if (state is Abandoned or Terminal)
         {
             throw TerminalException ?? CreateCanceledException();
@@ -315,12 +320,14 @@ internal sealed class StreamCallLifetime
                 // Nothing was published yet, so the stream is abandoned and the owner is told the
                 // peer never saw it (last flag false).
                 case Waiting:
+                    // Stored before the state change, as below, so a sender that sees Abandoned
+                    // throws this exception.
+                    TerminalException = exception;
                     if (Interlocked.CompareExchange(
                             ref publicationState,
                             Abandoned,
                             Waiting) == Waiting)
                     {
-                        TerminalException = exception;
                         owner.FailClientStreamLifetime(
                             this,
                             exception,

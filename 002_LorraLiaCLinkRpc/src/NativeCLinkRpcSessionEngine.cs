@@ -1024,7 +1024,7 @@ internal sealed unsafe class NativeCLinkRpcSessionEngine : IDisposable
     internal sealed class NativeServerCall
     {
         private readonly NativeCLinkRpcSessionEngine owner;
-        private readonly CLinkNativeRpcCallHandle call;
+        private CLinkNativeRpcCallHandle call;
         private int completed;
         private IReadOnlyList<CLinkRpcMetadataEntry> responseMetadata = [];
         private IReadOnlyList<CLinkRpcMetadataEntry> trailers = [];
@@ -1495,6 +1495,7 @@ internal sealed unsafe class NativeCLinkRpcSessionEngine : IDisposable
             // response is written. Pumping stalls until the handler returns, so it should stay
             // short.
             InvokeUnary(rpcEvent, registration, null, requestMetadata, true, stop.Token);
+            _ = NativeMethods.clink_rpc_call_close(ref rpcEvent.Call);
         }
         catch
         {
@@ -1528,6 +1529,7 @@ internal sealed unsafe class NativeCLinkRpcSessionEngine : IDisposable
                     0,
                     0,
                     0);
+                _ = NativeMethods.clink_rpc_call_close(ref rpcEvent.Call);
                 return;
             }
         }
@@ -1549,12 +1551,13 @@ internal sealed unsafe class NativeCLinkRpcSessionEngine : IDisposable
             {
                 // Removal happens before Dispose, so HandleCallCancelled on the owner thread
                 // cannot look up a source that has already been disposed under the lock. A Cancel
-                // that races Dispose after the lookup is not guarded here.
+                // that races Dispose after the lookup is ignored by HandleCallCancelled.
                 lock (serverCallCancellations)
                 {
                     serverCallCancellations.Remove(rpcEvent.Call.CallId);
                 }
                 cancellation.Dispose();
+                _ = NativeMethods.clink_rpc_call_close(ref rpcEvent.Call);
             }
         });
         // Queue full (4096 pending): reply 429 and close the call here, because no worker will
@@ -1816,10 +1819,16 @@ internal sealed unsafe class NativeCLinkRpcSessionEngine : IDisposable
             {
                 cancellation.Dispose();
                 // TimeSpan.Zero makes these completions non-blocking from the owner thread.
-                // Complete can still throw, and here that would reach OwnerLoop.
-                call.Complete(
-                    (int)System.Net.HttpStatusCode.ServiceUnavailable,
-                    TimeSpan.Zero);
+                // A failed completion is ignored so it cannot reach OwnerLoop, and Close still runs.
+                try
+                {
+                    call.Complete(
+                        (int)System.Net.HttpStatusCode.ServiceUnavailable,
+                        TimeSpan.Zero);
+                }
+                catch
+                {
+                }
                 call.Close();
                 return;
             }
@@ -1859,9 +1868,15 @@ internal sealed unsafe class NativeCLinkRpcSessionEngine : IDisposable
                 serverCallCancellations.Remove(rpcEvent.Call.CallId);
             }
             cancellation.Dispose();
-            call.Complete(
-                (int)System.Net.HttpStatusCode.TooManyRequests,
-                TimeSpan.Zero);
+            try
+            {
+                call.Complete(
+                    (int)System.Net.HttpStatusCode.TooManyRequests,
+                    TimeSpan.Zero);
+            }
+            catch
+            {
+            }
             call.Close();
         }
     }
@@ -1877,13 +1892,21 @@ internal sealed unsafe class NativeCLinkRpcSessionEngine : IDisposable
         {
             serverCallCancellations.TryGetValue(callId, out cancellation);
         }
-        cancellation?.Cancel();
+        try
+        {
+            cancellation?.Cancel();
+        }
+        catch (ObjectDisposedException)
+        {
+            // The call finished and disposed its source after the lookup; nothing is left to cancel.
+        }
     }
 
     private void CompleteError(CLinkNativeRpcEvent rpcEvent, int statusCode)
     {
         ReleaseEventPayloadNoThrow(rpcEvent);
         _ = NativeMethods.clink_rpc_server_complete(ref rpcEvent.Call, statusCode, 0, 0, 0);
+        _ = NativeMethods.clink_rpc_call_close(ref rpcEvent.Call);
     }
 
     private void ReleaseEventPayload(CLinkNativeRpcEvent rpcEvent)

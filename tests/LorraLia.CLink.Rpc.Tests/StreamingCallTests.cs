@@ -139,16 +139,6 @@ public sealed class StreamingCallTests : IDisposable
 
         UnaryCallStillWorks();
 
-        // Sixteen open client streams hold the server's whole stream receive budget.
-        var open = Enumerable.Range(0, 16).Select(_ => client.StartClientStreamingCall(client.Service.Methods[5])).ToList();
-        using (var refused = client.StartDuplexStreamingCall(client.Service.Methods[6]))
-        {
-            Assert.Equal(CLinkRpcStatusCodes.StatusResourceExhausted, StatusOf(() => refused.ResponseStream.MoveNext()));
-        }
-
-        UnaryCallStillWorks();
-        open.ForEach(call => call.Dispose());
-
         // Each start with a canceled token gives its receive window back.
         using var canceled = new CancellationTokenSource();
         canceled.Cancel();
@@ -182,5 +172,15 @@ public sealed class StreamingCallTests : IDisposable
         }
 
         UnaryCallStillWorks();
+
+        // Sixteen open client streams hold the server's whole stream receive budget.
+        var open = Enumerable.Range(0, 16).Select(_ => client.StartClientStreamingCall(client.Service.Methods[5])).ToList();
+        using (var refused = client.StartDuplexStreamingCall(client.Service.Methods[6]))
+        {
+            Assert.Equal(CLinkRpcStatusCodes.StatusResourceExhausted, StatusOf(() => refused.ResponseStream.MoveNext()));
+        }
+
+        UnaryCallStillWorks();
+        open.ForEach(call => call.Dispose());
     }
 }
