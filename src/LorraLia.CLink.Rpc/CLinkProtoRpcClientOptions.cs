@@ -4,12 +4,12 @@ namespace LorraLia.CLink.Rpc;
 
 public sealed class CLinkProtoRpcClientOptions
 {
-    public int MaxPhysicalFrameBytes { get; init; } = 1048593;
-    public int MaxBufferedMessageBytes { get; init; } = 67108864;
-    public int StreamReceiveWindowItems { get; init; } = 32;
-    public int StreamReceiveWindowBytes { get; init; } = 4194304;
-    public int MaxBufferedStreamItems { get; init; } = 1024;
-    public int MaxBufferedStreamBytes { get; init; } = 67108864;
+    public int MaxPhysicalFrameBytes { get; init; } = 1024 * 1024 + RpcFrameHeader.Size;
+    public int MaxBufferedMessageBytes { get; init; } = CLinkRpcOptions.DefaultMaxBufferedMessageBytes;
+    public int StreamReceiveWindowItems { get; init; } = CLinkRpcOptions.DefaultStreamReceiveWindowItems;
+    public int StreamReceiveWindowBytes { get; init; } = CLinkRpcOptions.DefaultStreamReceiveWindowBytes;
+    public int MaxBufferedStreamItems { get; init; } = CLinkRpcOptions.DefaultMaxBufferedStreamItems;
+    public int MaxBufferedStreamBytes { get; init; } = CLinkRpcOptions.DefaultMaxBufferedStreamBytes;
     public TimeSpan CallTimeout { get; init; } = TimeSpan.FromSeconds(30);
     public TimeSpan ConnectTimeout { get; init; } = TimeSpan.FromSeconds(30);
     public uint LeaseTimeoutMs { get; init; } = 30000;

@@ -84,8 +84,8 @@ public enum CLinkRpcRetryHint
 }
 
 /// <summary>
-/// Numeric status codes returned as int by the handlers; StatusCanceled is 499 and lies outside the
-/// 4xx run used by the others.
+/// Numeric status codes carried by CLinkRpcException.StatusCode; StatusCanceled is 499 and lies
+/// outside the 4xx run used by the others.
 /// </summary>
 public static class CLinkRpcStatusCodes
 {

@@ -6,17 +6,17 @@ public sealed class CLinkProtoRpcServerOptions
     /// The default is 1 MiB plus 17 bytes, which is 1048593. This is the largest physical frame,
     /// and the transport allocates a receive buffer of this size for each connection.
     /// </summary>
-    public int MaxPhysicalFrameBytes { get; init; } = 1024 * 1024 + 17;
+    public int MaxPhysicalFrameBytes { get; init; } = 1024 * 1024 + RpcFrameHeader.Size;
 
-    public int MaxBufferedMessageBytes { get; init; } = 64 * 1024 * 1024;
+    public int MaxBufferedMessageBytes { get; init; } = CLinkRpcOptions.DefaultMaxBufferedMessageBytes;
 
-    public int StreamReceiveWindowItems { get; init; } = 32;
+    public int StreamReceiveWindowItems { get; init; } = CLinkRpcOptions.DefaultStreamReceiveWindowItems;
 
-    public int StreamReceiveWindowBytes { get; init; } = 4 * 1024 * 1024;
+    public int StreamReceiveWindowBytes { get; init; } = CLinkRpcOptions.DefaultStreamReceiveWindowBytes;
 
-    public int MaxBufferedStreamItems { get; init; } = 1024;
+    public int MaxBufferedStreamItems { get; init; } = CLinkRpcOptions.DefaultMaxBufferedStreamItems;
 
-    public int MaxBufferedStreamBytes { get; init; } = 64 * 1024 * 1024;
+    public int MaxBufferedStreamBytes { get; init; } = CLinkRpcOptions.DefaultMaxBufferedStreamBytes;
 
     public TimeSpan CallTimeout { get; init; } = TimeSpan.FromSeconds(30);
 
@@ -86,8 +86,8 @@ public sealed class CLinkProtoRpcServerOptions
             MaxBufferedStreamItems = MaxBufferedStreamItems,
             MaxBufferedStreamBytes = MaxBufferedStreamBytes,
             CallTimeout = CallTimeout,
-            ProfileId = 4849336984147219782UL,
-            ProfileVersion = 1U,
+            ProfileId = CLinkProtoRpcProfile.ProfileId,
+            ProfileVersion = 1,
             ProfileData = service.ProfileData.ToArray(),
             BusySpinWaitIterations = BusySpinWaitIterations,
             ReceiveBatchSize = ReceiveBatchSize,

@@ -480,8 +480,7 @@ public static class CLinkRpcHandlerRoutes
             throw new ArgumentOutOfRangeException(nameof(payloadBytes), payloadBytes, "Payload threshold must be non-negative.");
         }
 
-        var route = new PayloadThresholdRoute(payloadBytes);
-        return route.Route;
+        return new PayloadThresholdRoute(payloadBytes).Route;
     }
 
     private sealed class PayloadThresholdRoute

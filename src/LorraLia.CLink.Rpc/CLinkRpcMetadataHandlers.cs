@@ -3,8 +3,8 @@ using System.Collections.Generic;
 namespace LorraLia.CLink.Rpc;
 
 /// <summary>
-/// Returns an int, presumably the number of bytes written into response; this handler cannot set
-/// response headers or trailers.
+/// Returns the number of bytes written into response; this handler cannot set response headers or
+/// trailers.
 /// </summary>
 public delegate int CLinkRpcMetadataHandler(
     ReadOnlySpan<byte> request,

@@ -19,14 +19,14 @@ namespace LorraLia.CLink.Rpc
         public const int DefaultMaxBufferedStreamBytes = 64 * 1024 * 1024;
 
         public CLinkRpcWireMode WireMode { get; init; }
-        public int MaxPhysicalFrameBytes { get; init; } = 1048593;
+        public int MaxPhysicalFrameBytes { get; init; } = 1024 * 1024 + RpcFrameHeader.Size;
         public int MaxBufferedMessageBytes { get; init; } = DefaultMaxBufferedMessageBytes;
         public int StreamReceiveWindowItems { get; init; } = DefaultStreamReceiveWindowItems;
         public int StreamReceiveWindowBytes { get; init; } = DefaultStreamReceiveWindowBytes;
         public int MaxBufferedStreamItems { get; init; } = DefaultMaxBufferedStreamItems;
         public int MaxBufferedStreamBytes { get; init; } = DefaultMaxBufferedStreamBytes;
         public TimeSpan CallTimeout { get; init; } = TimeSpan.FromSeconds(30);
-        public ulong ProfileId { get; init; } = 4849336983980491841UL;
+        public ulong ProfileId { get; init; } = 0x434C_4E4B_4652_4441UL;
         public uint ProfileVersion { get; init; } = 1;
         public byte[] ProfileData { get; init; } = Array.Empty<byte>();
         public CLinkRpcFeature Features { get; init; } = CLinkRpcFeature.SharedBuffers | CLinkRpcFeature.PipelinedCalls | CLinkRpcFeature.ServerStreams;

@@ -256,7 +256,7 @@ internal static class CLinkRpcProtocol
     public static CLinkRpcException CreateProtocolException(CLinkRpcFrameHeader header, string message)
     {
         return new CLinkRpcException(
-            400,
+            CLinkRpcStatusCodes.StatusBadRequest,
             message,
             header.CorrelationId == 0 ? null : header.CorrelationId,
             header.OperationId == 0 ? null : header.OperationId,

@@ -131,7 +131,7 @@ namespace LorraLia.CLink.Rpc
                 nuint previousMask = SetThreadAffinityMask(GetCurrentThread(), requestedMask);
                 // A zero return means the call failed, so the affinity hint is released and no
                 // scope is returned to restore.
-                if ((nint)previousMask == 0)
+                if (previousMask == 0)
                 {
                     Thread.EndThreadAffinity();
                     return null;

@@ -308,7 +308,7 @@ internal sealed class OutboundStreamState
             // does not restore it.
             if (!CLinkRpcStreamSequence.TryReserveItem(ref sequenceState, out var sequence))
             {
-                throw CreateLocalException(400,
+                throw CreateLocalException(CLinkRpcStatusCodes.StatusBadRequest,
                     "CLinkRPC outbound stream is already complete.");
             }
 
@@ -418,7 +418,7 @@ internal sealed class OutboundStreamState
                 if (terminal)
                 {
                     throw CreateLocalException(
-                        499,
+                        CLinkRpcStatusCodes.StatusCanceled,
                         "CLinkRPC outbound stream is already complete.");
                 }
                 // An item larger than the initial byte window could never be sent, so it fails at
@@ -427,7 +427,7 @@ internal sealed class OutboundStreamState
                     (ulong)logicalBytes > initialByteCreditCeiling)
                 {
                     throw CreateLocalException(
-                        429,
+                        CLinkRpcStatusCodes.StatusResourceExhausted,
                         $"CLinkRPC stream item is {logicalBytes} bytes, exceeding the peer receive window of {initialByteCreditCeiling} bytes.");
                 }
                 if (initialCreditReceived &&
@@ -449,7 +449,7 @@ internal sealed class OutboundStreamState
             // while a cancelled token throws from Wait.
             if (remaining == TimeSpan.Zero || !changed.Wait(remaining, cancellationToken))
             {
-                throw CreateLocalException(408,
+                throw CreateLocalException(CLinkRpcStatusCodes.StatusTimeout,
                     "CLinkRPC stream deadline elapsed while waiting for credit.");
             }
         }

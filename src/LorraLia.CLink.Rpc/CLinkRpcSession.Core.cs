@@ -149,7 +149,7 @@ public sealed partial class CLinkRpcSession : IDisposable
         var generation = pending.Generation;
         if (!commandQueue.TryEnqueueCall(pending, generation, operationId, payload))
         {
-            pending.TryCompleteException(generation, CreateSessionException(429, "CLinkRPC command queue is full."));
+            pending.TryCompleteException(generation, CreateSessionException(CLinkRpcStatusCodes.StatusResourceExhausted, "CLinkRPC command queue is full."));
         }
 
         bool completed;
@@ -160,13 +160,13 @@ public sealed partial class CLinkRpcSession : IDisposable
         catch (OperationCanceledException ex)
         {
             AbandonPendingCall(pending, generation);
-            throw new CLinkRpcException(499, "CLinkRPC call was canceled.", pending.CorrelationId, operationId, ex);
+            throw new CLinkRpcException(CLinkRpcStatusCodes.StatusCanceled, "CLinkRPC call was canceled.", pending.CorrelationId, operationId, ex);
         }
 
         if (!completed)
         {
             AbandonPendingCall(pending, generation);
-            throw new CLinkRpcException(408, $"CLinkRPC call timed out after {timeout}.", null, operationId);
+            throw new CLinkRpcException(CLinkRpcStatusCodes.StatusTimeout, $"CLinkRPC call timed out after {timeout}.", null, operationId);
         }
 
         try
@@ -186,7 +186,7 @@ public sealed partial class CLinkRpcSession : IDisposable
         var ack = new CommandAck();
         if (!commandQueue.TryEnqueueTechnicalCall(0, Encoding.UTF8.GetBytes(reason), ack))
         {
-            throw CreateSessionException(429, "CLinkRPC command queue is full.");
+            throw CreateSessionException(CLinkRpcStatusCodes.StatusResourceExhausted, "CLinkRPC command queue is full.");
         }
 
         try
@@ -207,7 +207,7 @@ public sealed partial class CLinkRpcSession : IDisposable
             return;
         }
 
-        StopSession(CreateSessionException(503, "CLinkRPC session was disposed."), failPending: true);
+        StopSession(CreateSessionException(CLinkRpcStatusCodes.StatusUnavailable, "CLinkRPC session was disposed."), failPending: true);
         readerWorker.Stop(ReaderStopTimeout);
         DisposeTransport();
     }
@@ -311,7 +311,7 @@ public sealed partial class CLinkRpcSession : IDisposable
         ((PendingCall)pending).ReleaseCompleted(generation, this);
 
     internal CLinkRpcException GetTerminalException() =>
-        Volatile.Read(ref terminalException) ?? CreateSessionException(503, "CLinkRPC session is stopped.");
+        Volatile.Read(ref terminalException) ?? CreateSessionException(CLinkRpcStatusCodes.StatusUnavailable, "CLinkRPC session is stopped.");
 
     internal CLinkRpcException CreateStreamProtocolException(CLinkRpcFrameHeader header, string message) =>
         CLinkRpcProtocol.CreateProtocolException(header, message);
@@ -337,7 +337,7 @@ public sealed partial class CLinkRpcSession : IDisposable
             if (IsExpired(deadline))
             {
                 throw new CLinkRpcException(
-                    408,
+                    CLinkRpcStatusCodes.StatusTimeout,
                     "CLinkRPC handshake timed out.",
                     origin: CLinkRpcErrorOrigin.Transport,
                     scope: CLinkRpcErrorScope.Session,
@@ -388,7 +388,7 @@ public sealed partial class CLinkRpcSession : IDisposable
             }
         }
 
-        throw new CLinkRpcException(429, "CLinkRPC has no free pending call slot.", operationId: operationId);
+        throw new CLinkRpcException(CLinkRpcStatusCodes.StatusResourceExhausted, "CLinkRPC has no free pending call slot.", operationId: operationId);
     }
 
     private void AbandonPendingCall(PendingCall pending, int generation)
@@ -456,7 +456,7 @@ public sealed partial class CLinkRpcSession : IDisposable
         catch (Exception ex)
         {
             StopSession(ex as CLinkRpcException ?? new CLinkRpcException(
-                503,
+                CLinkRpcStatusCodes.StatusUnavailable,
                 $"CLinkRPC transport failed: {ex.Message}",
                 innerException: ex,
                 origin: CLinkRpcErrorOrigin.Transport,
@@ -516,7 +516,7 @@ public sealed partial class CLinkRpcSession : IDisposable
                 }
                 catch (Exception ex)
                 {
-                    pending.TryCompleteException(slot.Generation, CreateSessionException(503, $"CLinkRPC request send failed: {ex.Message}", ex));
+                    pending.TryCompleteException(slot.Generation, CreateSessionException(CLinkRpcStatusCodes.StatusUnavailable, $"CLinkRPC request send failed: {ex.Message}", ex));
                 }
 
                 return;
@@ -537,7 +537,7 @@ public sealed partial class CLinkRpcSession : IDisposable
                 }
 
                 // Having said goodbye, this end sends nothing more.
-                StopSession(CreateSessionException(503, "CLinkRPC session said goodbye."), failPending: true);
+                StopSession(CreateSessionException(CLinkRpcStatusCodes.StatusUnavailable, "CLinkRPC session said goodbye."), failPending: true);
                 return;
             case SessionCommandKind.UnaryHandlerResponse:
                 SendFrame(CLinkRpcFrameKind.Response, slot.CorrelationId, slot.OperationId, slot.Payload, timeout: null);
@@ -647,7 +647,7 @@ public sealed partial class CLinkRpcSession : IDisposable
                 break;
             case CLinkRpcFrameKind.Goodbye:
                 StopSession(new CLinkRpcException(
-                    503,
+                    CLinkRpcStatusCodes.StatusUnavailable,
                     $"CLinkRPC peer said goodbye: {Encoding.UTF8.GetString(payload)}",
                     origin: CLinkRpcErrorOrigin.Remote,
                     scope: CLinkRpcErrorScope.Session,
@@ -690,7 +690,7 @@ public sealed partial class CLinkRpcSession : IDisposable
                 CLinkRpcFrameKind.Error,
                 header.CorrelationId,
                 header.OperationId,
-                CLinkRpcProtocol.CreateErrorPayload(404, $"CLinkRPC operation {header.OperationId} is not registered."),
+                CLinkRpcProtocol.CreateErrorPayload(CLinkRpcStatusCodes.StatusNotFound, $"CLinkRPC operation {header.OperationId} is not registered."),
                 timeout: null);
             return;
         }
@@ -862,7 +862,7 @@ public sealed partial class CLinkRpcSession : IDisposable
                 CLinkRpcFrameKind.Error,
                 correlationId,
                 operationId,
-                CLinkRpcProtocol.CreateErrorPayload(404, $"CLinkRPC stream operation {operationId} is not registered."),
+                CLinkRpcProtocol.CreateErrorPayload(CLinkRpcStatusCodes.StatusNotFound, $"CLinkRPC stream operation {operationId} is not registered."),
                 timeout: null);
             return;
         }

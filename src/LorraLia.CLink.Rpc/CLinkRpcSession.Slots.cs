@@ -117,7 +117,7 @@ public sealed partial class CLinkRpcSession : IDisposable
             uint operationId,
             ReadOnlySpan<byte> payload)
         {
-            ResetCore(SessionCommandKind.Call);
+            SetKind(SessionCommandKind.Call);
             Pending = pending;
             Generation = generation;
             OperationId = operationId;
@@ -129,7 +129,7 @@ public sealed partial class CLinkRpcSession : IDisposable
             ReadOnlySpan<byte> payload,
             CommandAck ack)
         {
-            ResetCore(SessionCommandKind.TechnicalCall);
+            SetKind(SessionCommandKind.TechnicalCall);
             OperationId = operationId;
             Ack = ack;
             SetPayload(payload);
@@ -140,7 +140,7 @@ public sealed partial class CLinkRpcSession : IDisposable
             UnaryHandler handler,
             CommandAck ack)
         {
-            ResetCore(SessionCommandKind.RegisterUnaryHandler);
+            SetKind(SessionCommandKind.RegisterUnaryHandler);
             OperationId = operationId;
             UnaryHandler = handler;
             Ack = ack;
@@ -151,7 +151,7 @@ public sealed partial class CLinkRpcSession : IDisposable
             StreamHandler handler,
             CommandAck ack)
         {
-            ResetCore(SessionCommandKind.RegisterStreamHandler);
+            SetKind(SessionCommandKind.RegisterStreamHandler);
             OperationId = operationId;
             StreamHandler = handler;
             Ack = ack;
@@ -162,7 +162,7 @@ public sealed partial class CLinkRpcSession : IDisposable
             uint operationId,
             ReadOnlySpan<byte> payload)
         {
-            ResetCore(SessionCommandKind.UnaryHandlerResponse);
+            SetKind(SessionCommandKind.UnaryHandlerResponse);
             CorrelationId = correlationId;
             OperationId = operationId;
             SetPayload(payload);
@@ -173,7 +173,7 @@ public sealed partial class CLinkRpcSession : IDisposable
             uint operationId,
             Exception exception)
         {
-            ResetCore(SessionCommandKind.UnaryHandlerError);
+            SetKind(SessionCommandKind.UnaryHandlerError);
             CorrelationId = correlationId;
             OperationId = operationId;
             Exception = exception;
@@ -193,7 +193,7 @@ public sealed partial class CLinkRpcSession : IDisposable
             Exception = null;
         }
 
-        private void ResetCore(SessionCommandKind kind)
+        private void SetKind(SessionCommandKind kind)
         {
             Kind = kind;
         }
@@ -333,7 +333,7 @@ public sealed partial class CLinkRpcSession : IDisposable
                 if (currentState == Canceled)
                 {
                     throw new CLinkRpcException(
-                        499,
+                        CLinkRpcStatusCodes.StatusCanceled,
                         "CLinkRPC command was canceled.",
                         origin: CLinkRpcErrorOrigin.Local,
                         scope: CLinkRpcErrorScope.Call,
@@ -353,7 +353,7 @@ public sealed partial class CLinkRpcSession : IDisposable
                 if (IsExpired(deadline))
                 {
                     throw new CLinkRpcException(
-                        408,
+                        CLinkRpcStatusCodes.StatusTimeout,
                         $"CLinkRPC command timed out after {timeout}.",
                         origin: CLinkRpcErrorOrigin.Local,
                         scope: CLinkRpcErrorScope.Call,
@@ -488,7 +488,7 @@ public sealed partial class CLinkRpcSession : IDisposable
             if (receivedBytes != TotalPayloadBytes)
             {
                 throw new CLinkRpcException(
-                    400,
+                    CLinkRpcStatusCodes.StatusBadRequest,
                     $"CLinkRPC payload completed with {receivedBytes} bytes; expected {TotalPayloadBytes}.",
                     header.CorrelationId == 0 ? null : header.CorrelationId,
                     header.OperationId == 0 ? null : header.OperationId,

@@ -150,7 +150,7 @@ public sealed partial class CLinkRpcSession : IDisposable
             CLinkRpcFrameKind.Error,
             correlationId,
             operationId,
-            CLinkRpcProtocol.CreateErrorPayload(429, message),
+            CLinkRpcProtocol.CreateErrorPayload(CLinkRpcStatusCodes.StatusResourceExhausted, message),
             timeout: null);
     }
 
@@ -351,17 +351,17 @@ public sealed partial class CLinkRpcSession : IDisposable
         RemovePayloadAssembly(header.CorrelationId, header.OperationId);
         // A state is failed only if this call removed it, so a concurrent remover cannot fail it a
         // second time.
-        if (hasInbound && RemoveInboundStream(header.CorrelationId, out var removedInbound))
+        if (hasInbound && RemoveInboundStream(header.CorrelationId, out _))
         {
             inbound!.Fail(cancellation);
         }
 
-        if (hasOutbound && RemoveOutboundStream(header.CorrelationId, out var removedOutbound))
+        if (hasOutbound && RemoveOutboundStream(header.CorrelationId, out _))
         {
             outbound!.Fail(cancellation);
         }
 
-        if (hasUnary && RemoveStreamUnaryResponse(header.CorrelationId, out var removedPending))
+        if (hasUnary && RemoveStreamUnaryResponse(header.CorrelationId, out _))
         {
             pendingResponse!.Fail(cancellation);
         }
@@ -381,7 +381,7 @@ public sealed partial class CLinkRpcSession : IDisposable
         if (header.OperationId != pending!.OperationId)
         {
             var protocolFailure = new CLinkRpcException(
-                400,
+                CLinkRpcStatusCodes.StatusBadRequest,
                 $"CLinkRPC stream response operation mismatch for correlation {header.CorrelationId}: expected {pending.OperationId}, received {header.OperationId}.",
                 header.CorrelationId,
                 header.OperationId,
@@ -494,7 +494,7 @@ public sealed partial class CLinkRpcSession : IDisposable
         catch (OperationCanceledException ex) when (cancellationToken.IsCancellationRequested)
         {
             throw new CLinkRpcException(
-                499,
+                CLinkRpcStatusCodes.StatusCanceled,
                 "CLinkRPC stream write was canceled.",
                 state.CorrelationId,
                 state.OperationId,
@@ -519,7 +519,7 @@ public sealed partial class CLinkRpcSession : IDisposable
         catch (OperationCanceledException ex) when (cancellationToken.IsCancellationRequested)
         {
             throw new CLinkRpcException(
-                499,
+                CLinkRpcStatusCodes.StatusCanceled,
                 "CLinkRPC stream write was canceled.",
                 state.CorrelationId,
                 state.OperationId,
@@ -573,7 +573,7 @@ public sealed partial class CLinkRpcSession : IDisposable
         catch (OperationCanceledException ex) when (cancellationToken.IsCancellationRequested)
         {
             throw new CLinkRpcException(
-                499,
+                CLinkRpcStatusCodes.StatusCanceled,
                 "CLinkRPC stream completion was canceled.",
                 state.CorrelationId,
                 state.OperationId,
@@ -619,7 +619,7 @@ public sealed partial class CLinkRpcSession : IDisposable
             Interlocked.CompareExchange(
                 ref streamCancellationOverflow,
                 new CLinkRpcException(
-                    429,
+                    CLinkRpcStatusCodes.StatusResourceExhausted,
                     "CLinkRPC fixed stream cancellation publication queue is exhausted.",
                     correlationId,
                     operationId,
@@ -701,7 +701,7 @@ public sealed partial class CLinkRpcSession : IDisposable
         // 17 is the frame header overhead added to the 8-byte sequence and the payload. When the
         // total would exceed the negotiated frame size, the item is sent in chunks with the
         // sequence carried separately.
-        if (17 + frameLength > maxFrameBytes)
+        if (RpcFrameHeader.Size + frameLength > maxFrameBytes)
         {
             SendChunkedPayload(
                 CLinkRpcFrameKind.StreamItem,
@@ -789,7 +789,7 @@ public sealed partial class CLinkRpcSession : IDisposable
         uint operationId)
     {
         return new CLinkRpcException(
-            429,
+            CLinkRpcStatusCodes.StatusResourceExhausted,
             "CLinkRPC session stream receive budget cannot admit another full receive window.",
             correlationId,
             operationId,
@@ -803,7 +803,7 @@ public sealed partial class CLinkRpcSession : IDisposable
         uint operationId)
     {
         return new CLinkRpcException(
-            429,
+            CLinkRpcStatusCodes.StatusResourceExhausted,
             "CLinkRPC active stream slot is already in use.",
             correlationId,
             operationId,
@@ -846,7 +846,7 @@ public sealed partial class CLinkRpcSession : IDisposable
         var sequence = (ulong)Interlocked.Increment(ref nextStreamCorrelationId);
         // The top bit marks ids claimed by this side's stream counter. Example: the third claim
         // yields 0x8000000000000003.
-        return 0x8000000000000000UL | sequence;
+        return StreamCorrelationFlag | sequence;
     }
 
     private void FailAllStreams(CLinkRpcException reason)
@@ -907,7 +907,7 @@ public sealed partial class CLinkRpcSession : IDisposable
         {
             CLinkRpcException rpcException => rpcException,
             _ => new CLinkRpcException(
-                500,
+                CLinkRpcStatusCodes.StatusInternalError,
                 ex.Message,
                 correlationId,
                 operationId,

@@ -234,7 +234,7 @@ internal sealed class InboundStreamState
         if (cancel)
         {
             owner.CancelInboundStream(this, new CLinkRpcException(
-                499,
+                CLinkRpcStatusCodes.StatusCanceled,
                 "CLinkRPC response stream was disposed before completion.",
                 CorrelationId,
                 OperationId,
@@ -301,7 +301,7 @@ internal sealed class InboundStreamState
     }
 
     private CLinkRpcException CreateProtocolException(string message) =>
-        new(400, message, CorrelationId, OperationId,
+        new(CLinkRpcStatusCodes.StatusBadRequest, message, CorrelationId, OperationId,
             origin: CLinkRpcErrorOrigin.Protocol,
             scope: CLinkRpcErrorScope.Session,
             retryHint: CLinkRpcRetryHint.Reconnect);

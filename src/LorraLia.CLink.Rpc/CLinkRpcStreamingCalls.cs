@@ -289,7 +289,7 @@ internal sealed class StreamCallLifetime
     private void Cancel()
     {
         Fail(new CLinkRpcException(
-            499,
+            CLinkRpcStatusCodes.StatusCanceled,
             "CLinkRPC stream lifetime was canceled.",
             CorrelationId,
             OperationId,
@@ -301,7 +301,7 @@ internal sealed class StreamCallLifetime
     private void Deadline()
     {
         Fail(new CLinkRpcException(
-            408,
+            CLinkRpcStatusCodes.StatusTimeout,
             "CLinkRPC stream deadline elapsed.",
             CorrelationId,
             OperationId,
@@ -383,7 +383,7 @@ internal sealed class StreamCallLifetime
     }
 
     private CLinkRpcException CreateCanceledException() =>
-        new(499, "CLinkRPC stream was canceled before publication.",
+        new(CLinkRpcStatusCodes.StatusCanceled, "CLinkRPC stream was canceled before publication.",
             CorrelationId, OperationId,
             origin: CLinkRpcErrorOrigin.Local,
             scope: CLinkRpcErrorScope.Stream,
@@ -615,7 +615,7 @@ public sealed class CLinkRpcRequestStream : IDisposable
         session.CancelOutboundStream(
             state,
             new CLinkRpcException(
-                499,
+                CLinkRpcStatusCodes.StatusCanceled,
                 "CLinkRPC request stream was disposed before completion.",
                 state.CorrelationId,
                 state.OperationId,

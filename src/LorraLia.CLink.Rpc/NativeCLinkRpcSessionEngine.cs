@@ -339,7 +339,7 @@ internal sealed unsafe class NativeCLinkRpcSessionEngine : IDisposable
                     // 499 is the local client-cancel status used throughout this engine.
                     NativeMethods.clink_rpc_call_cancel(
                         ref call,
-                        499,
+                        CLinkRpcStatusCodes.StatusCanceled,
                         0);
                 }
                 status = NativeMethods.clink_rpc_call_wait(
@@ -829,7 +829,7 @@ internal sealed unsafe class NativeCLinkRpcSessionEngine : IDisposable
             {
                 owner.WithSessionNoThrow(_ => NativeMethods.clink_rpc_call_cancel(
                     ref call,
-                    499,
+                    CLinkRpcStatusCodes.StatusCanceled,
                     0));
             }
         }
@@ -1004,7 +1004,7 @@ internal sealed unsafe class NativeCLinkRpcSessionEngine : IDisposable
             }
             call.Cancel();
             throw new CLinkRpcException(
-                499,
+                CLinkRpcStatusCodes.StatusCanceled,
                 "CLinkRPC stream operation was canceled.",
                 operationId: operationId,
                 origin: CLinkRpcErrorOrigin.Local,
@@ -2022,7 +2022,7 @@ internal sealed unsafe class NativeCLinkRpcSessionEngine : IDisposable
         // non-zero, so an empty view is accepted as is.
         if ((int)metadata.Size != Marshal.SizeOf<CLinkNativeRpcMetadata>()
             || metadata.AbiVersion != 1
-            || metadata.EntryCount > 64
+            || metadata.EntryCount > CLinkRpcMetadataValidation.MaxEntries
             || metadata.Entries == 0)
         {
             throw new InvalidDataException("Native CLinkRPC metadata view is malformed.");
@@ -2253,7 +2253,7 @@ internal sealed unsafe class NativeCLinkRpcSessionEngine : IDisposable
             return;
         }
         throw new CLinkRpcException(
-            499,
+            CLinkRpcStatusCodes.StatusCanceled,
             "CLinkRPC stream call was canceled before publication.",
             operationId: operationId,
             origin: CLinkRpcErrorOrigin.Local,
@@ -2387,7 +2387,7 @@ internal sealed unsafe class NativeCLinkRpcSessionEngine : IDisposable
             if (cancellationToken.IsCancellationRequested)
             {
                 throw new CLinkRpcException(
-                    499,
+                    CLinkRpcStatusCodes.StatusCanceled,
                     "CLinkRPC server stream operation was canceled.",
                     operationId: operationId,
                     origin: CLinkRpcErrorOrigin.Local,
@@ -2419,22 +2419,22 @@ internal sealed unsafe class NativeCLinkRpcSessionEngine : IDisposable
             // complete request/response staging call and cannot leak a managed byte[].
             nuint headerBytes = (nuint)sizeof(CLinkNativeRpcMetadata);
             nuint entryBytes = (nuint)(entries.Count * sizeof(CLinkNativeRpcMetadataEntry));
-            nuint byteBytes = 0;
+            nuint dataBytes = 0;
             for (int index = 0; index < entries.Count; ++index)
             {
-                byteBytes = checked(
-                    byteBytes
+                dataBytes = checked(
+                    dataBytes
                     + (nuint)entries[index].Key.Length
                     + (nuint)entries[index].Value.Length);
             }
-            allocation = NativeMemory.Alloc(checked(headerBytes + entryBytes + byteBytes));
-            if (allocation == (void*)0)
+            allocation = NativeMemory.Alloc(checked(headerBytes + entryBytes + dataBytes));
+            if (allocation == null)
             {
                 throw new OutOfMemoryException("Failed to allocate native CLinkRPC metadata view.");
             }
             // Clearing the block first leaves no uninitialized bytes in padding or in the trailing
             // area.
-            NativeMemory.Clear(allocation, checked(headerBytes + entryBytes + byteBytes));
+            NativeMemory.Clear(allocation, checked(headerBytes + entryBytes + dataBytes));
             var metadata = (CLinkNativeRpcMetadata*)allocation;
             *metadata = CLinkNativeRpcMetadata.Create();
             var nativeEntries = (CLinkNativeRpcMetadataEntry*)((nuint)allocation + headerBytes);
@@ -2476,7 +2476,7 @@ internal sealed unsafe class NativeCLinkRpcSessionEngine : IDisposable
             var pointer = allocation;
             // The pointer is nulled before Free so a second Dispose is a no-op.
             allocation = null;
-            if (pointer != (void*)0)
+            if (pointer != null)
             {
                 NativeMemory.Free(pointer);
             }
